@@ -1,0 +1,6 @@
+namespace NFMWorld.Gamemode.Rocket;
+
+/// <summary>
+/// Client-side round phase.
+/// </summary>
+internal enum RocketState { Countdown, InProgress, Finished }

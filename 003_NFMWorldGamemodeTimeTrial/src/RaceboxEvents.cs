@@ -1,0 +1,20 @@
+using TightPack;
+using NFMWorld.Library;
+
+namespace NFMWorld.Gamemode.TimeTrial;
+
+/// <summary>
+/// Reports that the player finished the race
+/// </summary>
+[TightPackable]
+public partial record FinishedEvent() : ClientToServerEvent;
+/// <summary>
+/// Reports that the player forfeited the race
+/// </summary>
+[TightPackable]
+public partial record ForfeitEvent() : ClientToServerEvent;
+/// <summary>
+/// Reports the race's state to the player
+/// </summary>
+[TightPackable]
+public partial record RaceStateEvent(bool InProgress, int Countdown);

@@ -1,0 +1,6 @@
+using TightPack;
+
+namespace NFMWorld.Gamemode.Pvp;
+
+[TightPackable]
+public partial record FinishCheckpointSoundEvent(ushort Index) : ServerToClientEvent;

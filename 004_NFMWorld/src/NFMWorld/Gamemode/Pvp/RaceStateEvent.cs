@@ -1,0 +1,13 @@
+using TightPack;
+
+namespace NFMWorld.Gamemode.Pvp
+{
+    /// <summary>
+    /// Server -> client: whether the race is in progress and the current countdown.
+    /// </summary>
+    [TightPackable]
+    public partial record RaceStateEvent(
+        bool InProgress,
+        int Countdown
+    ) : ServerToClientEvent;
+}

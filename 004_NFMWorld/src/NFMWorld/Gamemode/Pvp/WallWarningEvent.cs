@@ -1,0 +1,6 @@
+using TightPack;
+
+namespace NFMWorld.Gamemode.Pvp;
+
+[TightPackable]
+public partial record WallWarningEvent(int Seconds) : ServerToClientEvent;
