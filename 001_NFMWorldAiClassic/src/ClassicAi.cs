@@ -466,7 +466,7 @@ namespace NFMWorld.Ai.Classic
             // The look-ahead grows with speed. Example: a speed of 100 gives a seek of 1800 and a
             // seekSquared of 180² = 32400, so within a true 1800 units of an ordinary point the
             // driver aims one point further.
-            Fixed64 seek = new(1200) + speed * new Fixed64(6);
+            Fixed64 seek = new Fixed64(1200) + speed * new Fixed64(6);
             Fixed64 seekSquared = seek / new Fixed64(10) * (seek / new Fixed64(10));
             // Skipped after a miss, when heading for a hoop, and at a point whose Typ is above
             // zero; those points are aimed at directly.
@@ -1712,7 +1712,7 @@ namespace NFMWorld.Ai.Classic
                 return;
             }
             _driver.GasInTurns = false;
-            _driver.SharpTurn = (SharpTurn)(int)FixedMath.Floor(Sim() * new Fixed64(4));
+            _driver.SharpTurn = (int)FixedMath.Floor(Sim() * new Fixed64(4));
             _driver.TurnStyleTicks = 5;
             if (_driver.AttackTicks != 0)
             {
@@ -1893,7 +1893,7 @@ namespace NFMWorld.Ai.Classic
             _driver.LeadAhead = Sim();
             _driver.AttackedCar = other.CarPhysics.Im;
             // Drawn from 1 + 2 × Sim; LiftOff is swapped for HandBrake.
-            _driver.SharpTurn = (SharpTurn)(int)FixedMath.Floor(Fixed64.One + Sim() * new Fixed64(2));
+            _driver.SharpTurn = (int)FixedMath.Floor(Fixed64.One + Sim() * new Fixed64(2));
             if (_driver.SharpTurn == SharpTurn.LiftOff)
             {
                 _driver.SharpTurn = SharpTurn.HandBrake;

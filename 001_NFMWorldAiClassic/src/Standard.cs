@@ -3,13 +3,13 @@ using FixedMathSharp;
 
 namespace NFMWorld.Ai.Classic;
 
-internal static class Fix
+internal static class FixStage
 {
-    public const int None = 0;
-    public const int OnTheWay = 1;
-    public const int Nearest = 2;
-    public const int Close = 3;
-    public const int Jumping = 4;
+    public const int NotFixing = 0;
+    public const int Fresh = 1;
+    public const int Going = 2;
+    public const int CloseIn = 3;
+    public const int Jumped = 4;
 }
 
 internal static class Ramps
@@ -24,19 +24,19 @@ internal static class Ramps
 
 internal static class SharpTurn
 {
-    public const int Steer = 0;
-    public const int Brake = 1;
-    public const int Handbrake = 2;
-    public const int LiftGas = 3;
+    public const int None = 0;
+    public const int Plus = 1;
+    public const int HandBrake = 2;
+    public const int LiftOff = 3;
 }
 
 internal static class StuntPhase
 {
     /// <summary>
-    /// None is -1, so the phases count 0 to 2 in order.
+    /// NotHere is -1, so the phases count 0 to 2 in order.
     /// </summary>
-    public const int None = -1;
-    public const int Takeoff = 0;
-    public const int Flipping = 1;
-    public const int Landing = 2;
+    public const int NotHere = -1;
+    public const int TakeOff = 0;
+    public const int InAir = 1;
+    public const int Lands = 2;
 }

@@ -1,5 +1,5 @@
 using TightPack;
-using NFMWorld.Library;
+using NFMWorldLibrary;
 
 namespace NFMWorld.Gamemode.TimeTrial;
 

@@ -1,8 +1,7 @@
-using TorlaFen.Math;
-using TorlaFenLibrary.Multiplayer;
+using NFMWorldLibrary.Multiplayer;
 using TightPack;
 
-namespace TorlaFen.Gamemode.Rocket;
+namespace NFMWorld.Gamemode.Rocket;
 
 /// <summary>
 /// Client-to-server messaging for Rocket race state.

@@ -4,16 +4,15 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using FixedMathSharp;
 using Maxine.Extensions.Mathematics;
-using TorlaFen.DriverInterface;
-using TorlaFen.Math;
-using TorlaFenLibrary.Backend;
-using TorlaFenLibrary.Backend.Gamemodes;
-using TorlaFenLibrary.Gamemodes;
-using TorlaFenLibrary.Gamemodes.DotNet;
-using TorlaFenLibrary.Multiplayer;
+using NFMWorld.DriverInterface;
+using NFMWorldLibrary.Backend;
+using NFMWorldLibrary.Backend.Gamemodes;
+using NFMWorldLibrary.Gamemodes;
+using NFMWorldLibrary.Gamemodes.DotNet;
+using NFMWorldLibrary.Multiplayer;
 using TightPack;
 
-namespace TorlaFen.Gamemode.Rocket;
+namespace NFMWorld.Gamemode.Rocket;
 
 /// <summary>
 /// Authoritative server-side rules for Rocket races.

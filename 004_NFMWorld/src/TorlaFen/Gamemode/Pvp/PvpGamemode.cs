@@ -1,16 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorlaFenLibrary.Backend;
-using TorlaFenLibrary.Backend.Gamemodes;
-using TorlaFenLibrary.Gamemodes;
-using TorlaFenLibrary.Gamemodes.DotNet;
-using TorlaFenLibrary.Helpers;
-using TorlaFenLibrary.Hud;
-using TorlaFenLibrary.Util;
+using NFMWorldLibrary.Backend;
+using NFMWorldLibrary.Backend.Gamemodes;
+using NFMWorldLibrary.Gamemodes;
+using NFMWorldLibrary.Gamemodes.DotNet;
+using NFMWorldLibrary.Helpers;
+using NFMWorldLibrary.Hud;
+using NFMWorldLibrary.Util;
 using TightPack;
 
-namespace TorlaFen.Gamemode.Pvp;
+namespace NFMWorld.Gamemode.Pvp;
 
 public class PvpGamemode : PluginGamemode
 {

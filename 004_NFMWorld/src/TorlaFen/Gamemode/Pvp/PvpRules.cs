@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using TorlaFenLibrary.Backend;
-using TorlaFenLibrary.Gamemodes;
+using NFMWorldLibrary.Backend;
+using NFMWorldLibrary.Gamemodes;
 
-namespace TorlaFen.Gamemode.Pvp;
+namespace NFMWorld.Gamemode.Pvp;
 
 internal static class PvpRules
 {
