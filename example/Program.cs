@@ -57,6 +57,7 @@ catch (Exception e) when (e is ArgumentException or FormatException or IOExcepti
 }
 
 session.LineWritten = Console.WriteLine;
+session.RealTime = true;
 session.Start();
 var grace = graceTicks;
 while (session.TickCount < (limit ?? safetyCap))

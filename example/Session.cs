@@ -95,6 +95,10 @@ public sealed class Session : IGamemodeContext, IServerGamemodeContext
     /// <summary>The standings of the server's last FinishRace (null before it, and again after ResumeRace).</summary>
     public IReadOnlyList<RaceStanding>? Standings { get; private set; }
     public bool Provisional { get; private set; }
+    /// <summary>Ticks at the host's rate, 63 a second, as a game host does; otherwise as fast as it can.</summary>
+    public bool RealTime { get; set; }
+    private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+    private TimeSpan _nextTick;
     public bool RaceOver => (Joined && Client.HudState.Finished) || (Standings != null && !Provisional);
 
     public void Start()
@@ -110,6 +114,12 @@ public sealed class Session : IGamemodeContext, IServerGamemodeContext
     /// <summary>One tick: server messages to the client, input, client tick and render, client messages to the server, server tick.</summary>
     public void Tick()
     {
+        if (RealTime)
+        {
+            var wait = _nextTick - _clock.Elapsed;
+            if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+            _nextTick = (wait > TimeSpan.Zero ? _nextTick : _clock.Elapsed) + TimeSpan.FromSeconds(1 / 63.0);
+        }
         if (Joined)
         {
             for (var n = _toClient.Count; n > 0; n--)
@@ -216,6 +226,7 @@ public sealed class Session : IGamemodeContext, IServerGamemodeContext
             if (!physics.Mtouch && !physics.Wtouch) sb.Append(" air");
             if (car.IsFixing) sb.Append(" fixing");
             if (car.HasLeftRace) sb.Append(" left");
+            if (ClientCallbacks.GetClientCarCallbacks(car).AlphaOverride is { } alpha) sb.Append($" alpha={alpha:0.##}");
         }
         return sb.ToString();
     }

@@ -301,7 +301,7 @@ public class TimeTrialGamemode : PluginGamemode
         }
 
         UpdatePosition();
-        _tick++;
+        if (_state == TimeTrialState.InProgress) _tick++;
     }
 
     private void TickFinished()
