@@ -140,15 +140,37 @@ public sealed class Session : IGamemodeContext, IServerGamemodeContext
     }
 
     public void Press(Key key) { Write($"host: press {key}"); Client.KeyPressed(key, default); }
-    public void Forfeit() { Write("host: forfeit"); Client.Forfeit(); }
+    public void Forfeit() { Write("host: forfeit"); LeaveRace(p => p == ClientPlayer); Client.Forfeit(); }
     public void Confirm() { Write("host: confirm"); Client.ConfirmFinish(); }
-    public void Reset() { Write("host: reset"); Client.Reset(); }
+
+    /// <summary>Offline the host runs the race, so a reset starts both halves again from the countdown.</summary>
+    public void Reset()
+    {
+        Write("host: reset");
+        if (!Options.Multiplayer)
+        {
+            _toClient.Clear();
+            _toServer.Clear();
+            (Standings, Provisional) = (null, false);
+            Server.Begin();
+            Server.StartRace();
+        }
+        Client.Reset();
+    }
 
     public void Disconnect()
     {
         Write("host: disconnect");
         _disconnected = true;
+        LeaveRace(p => p == ClientPlayer || p.Info.OwnerId == ClientId);
         Server.OnClientDisconnected(ClientId);
+    }
+
+    /// <summary>Marks the cars of players who forfeit or leave, as the host does.</summary>
+    private void LeaveRace(Func<ClientSidePlayer, bool> leaves)
+    {
+        foreach (var p in Client.Players)
+            if (leaves(p) && p.Car is { } car) car.HasLeftRace = true;
     }
 
     public void End()

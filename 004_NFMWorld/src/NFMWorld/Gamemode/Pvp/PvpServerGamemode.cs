@@ -399,13 +399,15 @@ public class PvpServerGamemode : PluginServerGamemode
 
     public override void OnClientDisconnected(Guid clientId)
     {
-        Forfeit(clientId);
+        // No wasting check between these forfeits (the next tick's runs once all are out), so a
+        // racer leaving with this client is never left the last car standing.
+        Forfeit(clientId, false);
 
         // the client's bots go with it
         foreach (var botId in Players.Where((candidate) => candidate.IsBot && candidate.OwnerId == clientId)
             .Select((candidate) => candidate.Id))
         {
-            Forfeit(botId);
+            Forfeit(botId, false);
         }
 
         // once no person is left to confirm a provisional finish, settle it now
@@ -417,7 +419,7 @@ public class PvpServerGamemode : PluginServerGamemode
         }
     }
 
-    private void Forfeit(Guid clientId)
+    private void Forfeit(Guid clientId, bool checkConstraint = true)
     {
         if (!_perPlayer.TryGetValue(clientId, out var info) || info.Forfeited)
             return;
@@ -431,7 +433,7 @@ public class PvpServerGamemode : PluginServerGamemode
             // With everyone gone there is no winner and no provisional finish.
             EndRace();
         }
-        else if (_state == ServerGamemodeState.InProgress)
+        else if (checkConstraint && _state == ServerGamemodeState.InProgress)
         {
             CheckConstraint();
         }
