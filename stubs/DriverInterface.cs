@@ -65,8 +65,6 @@ public sealed class SoundClip(string name, long lengthTicks) : ISoundClip
 {
     private long _started;
 
-    public string Name => name;
-    public long LengthTicks => lengthTicks;
     public bool Playing { get; private set; }
     public bool Looping { get; private set; }
     public Vector3 Position { get; private set; }

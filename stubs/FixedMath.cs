@@ -1,9 +1,9 @@
-// Stand-in for the FixedMathSharp library: Q32.32 fixed-point numbers, vectors and a seeded random source.
+// Stand-in for the FixedMathSharp library: Q32.32 fixed-point numbers, vectors and the maths functions.
 using System.Numerics;
 
 namespace FixedMathSharp;
 
-public readonly struct Fixed64 : IEquatable<Fixed64>, IComparable<Fixed64>
+public readonly struct Fixed64
 {
     private const int Shift = 32;
     private const double Scale = 4294967296.0;
@@ -42,12 +42,6 @@ public readonly struct Fixed64 : IEquatable<Fixed64>, IComparable<Fixed64>
     public static explicit operator int(Fixed64 value) => (int)(value.Raw >> Shift);
     public static explicit operator float(Fixed64 value) => (float)(value.Raw / Scale);
     public static explicit operator double(Fixed64 value) => value.Raw / Scale;
-
-    public bool Equals(Fixed64 other) => Raw == other.Raw;
-    public override bool Equals(object? obj) => obj is Fixed64 other && Equals(other);
-    public override int GetHashCode() => Raw.GetHashCode();
-    public int CompareTo(Fixed64 other) => Raw.CompareTo(other.Raw);
-    public override string ToString() => ((double)this).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 }
 
 public readonly struct Vector3d(Fixed64 x, Fixed64 y, Fixed64 z)
@@ -56,13 +50,9 @@ public readonly struct Vector3d(Fixed64 x, Fixed64 y, Fixed64 z)
     public Fixed64 Y { get; } = y;
     public Fixed64 Z { get; } = z;
 
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Vector3d operator *(Vector3d a, Fixed64 s) => new(a.X * s, a.Y * s, a.Z * s);
 
     public static explicit operator Vector3(Vector3d value) => new((float)value.X, (float)value.Y, (float)value.Z);
-
-    public override string ToString() => $"({X}, {Y}, {Z})";
 }
 
 public static class FixedMath

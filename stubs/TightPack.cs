@@ -12,10 +12,7 @@ public enum GenerateType
 }
 
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
-public sealed class TightPackableAttribute(GenerateType generateType = GenerateType.Automatic) : Attribute
-{
-    public GenerateType GenerateType { get; } = generateType;
-}
+public sealed class TightPackableAttribute(GenerateType generateType = GenerateType.Automatic) : Attribute;
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class TightPackUnionAttribute(int tag, Type type) : Attribute

@@ -83,14 +83,14 @@ public sealed class BackendCar
     {
         Player = player;
         Index = index;
-        Rad = new Rad(player.CarName ?? "car");
+        Rad = new Rad();
         CarPhysics = new CarPhysics(this);
         Position = new Vector3d(x, World.Ground - GroundAt, z);
         Rotation = new Euler(Fixed64.Zero);
     }
 
     /// <summary>A copy of <paramref name="source"/> (same place, heading and stats) for seat <paramref name="index"/>,
-    /// with fresh controls and damage; <paramref name="copyProgress"/> also copies its checkpoint progress.</summary>
+    /// with fresh controls, damage and checkpoint progress (its only caller passes false for <paramref name="copyProgress"/>).</summary>
     public BackendCar(BackendCar source, int index, bool copyProgress)
         : this(source.Player, index, source.Position.X, source.Position.Z)
     {
@@ -98,13 +98,6 @@ public sealed class BackendCar
         Position = source.Position;
         Rotation = source.Rotation;
         CarPhysics.Stat = source.CarPhysics.Stat;
-        if (copyProgress)
-        {
-            CurrentCheckpoint = source.CurrentCheckpoint;
-            CurrentLap = source.CurrentLap;
-            TotalCheckpoint = source.TotalCheckpoint;
-            LastCheckpointNode = source.LastCheckpointNode;
-        }
     }
 
     public PlayerInfo Player { get; }

@@ -130,7 +130,4 @@ public sealed class StageLoader
 }
 
 /// <summary>The car model a saved time trial is recorded with (opaque to the parts).</summary>
-public sealed class Rad(string name)
-{
-    public string Name { get; } = name;
-}
+public sealed class Rad;

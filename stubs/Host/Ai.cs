@@ -7,7 +7,6 @@ namespace NFMWorldLibrary.Backend.AI;
 public abstract class PluginAi(ClientSidePlayer player, string aiId, BaseClientGamemode gamemode)
 {
     public ClientSidePlayer Player { get; } = player;
-    public string AiId { get; } = aiId;
     /// <summary>The player's current car (Begin and Reset replace it).</summary>
     public BackendCar? Car => Player.Car;
     public IReadOnlyList<ClientSidePlayer> Players => gamemode.Players;

@@ -22,12 +22,9 @@ public abstract class PluginGamemode(ClientGamemodeParameters parameters, IGamem
     public ClientSidePlayer? ClientPlayer { get; } = parameters.ClientPlayer;
     public bool IsMultiplayer { get; } = parameters.IsMultiplayer;
     public Dictionary<string, object>? Config { get; } = config;
-    public string GamemodeId { get; } = gamemodeId;
     public HudState HudState { get; } = new();
     /// <summary>The last results from the server; null before a finish and after a resume.</summary>
     public RaceResults? Results { get; set; }
-    /// <summary>The AIs attached with AttachBot, one per player.</summary>
-    public IReadOnlyList<PluginAi> Bots => _bots;
 
     public virtual bool UsesStandardRaceCompletion => false;
     public virtual bool RespawnsWastedCars => false;
@@ -38,10 +35,12 @@ public abstract class PluginGamemode(ClientGamemodeParameters parameters, IGamem
     public virtual void End() { }
     public virtual void Reset() { }
 
-    /// <summary>Advances the sound clock one tick and runs every attached AI once; subclasses call it first.</summary>
+    /// <summary>Advances the sound clock one tick and, once the countdown is over, runs every attached AI once;
+    /// subclasses call it first.</summary>
     public virtual void GameTick()
     {
         Driver.Ticks++;
+        if (HudState.CountdownTimer != 0) return;
         foreach (var bot in _bots)
             bot.RunAi();
     }
@@ -84,7 +83,6 @@ public abstract class PluginServerGamemode(ServerGamemodeParameters parameters, 
     public IReadOnlyList<PlayerInfo> Players { get; } = parameters.Players;
     public BackendStage CurrentStage { get; } = parameters.Stage;
     public Dictionary<string, object>? Config { get; } = config;
-    public string GamemodeId { get; } = gamemodeId;
     public int TicksPerSecond => 63;
 
     public virtual void Begin() { }
@@ -117,12 +115,10 @@ public static class ClientCallbacks
 {
     private static readonly ConditionalWeakTable<BackendCar, ClientCarCallbacks> Cars = new();
 
-    /// <summary>How many times the checkpoint highlight was cleared.</summary>
-    public static int CheckpointGlowResets { get; private set; }
-
     public static ClientCarCallbacks GetClientCarCallbacks(BackendCar car) => Cars.GetValue(car, _ => new());
 
-    public static void ResetCheckpointGlow() => CheckpointGlowResets++;
+    /// <summary>Clears the renderer's checkpoint highlight; nothing is drawn here, so there is nothing to clear.</summary>
+    public static void ResetCheckpointGlow() { }
 
     /// <summary>Reports a finished run to the host's output and saves it when it improved.</summary>
     public static void TimeTrialCompleted(SavedTimeTrial run, bool improved)

@@ -64,10 +64,9 @@ public sealed class RaceResults(IReadOnlyList<RaceStanding> standings)
     public IReadOnlyList<RaceStanding> Standings { get; } = standings;
 }
 
-/// <summary>An extra HUD gauge: where, its label, and a getter polled for its value (a fraction 0..1).</summary>
+/// <summary>An extra HUD gauge: where (not shown here), its label, and a getter polled for its value (a fraction 0..1).</summary>
 public sealed class GamemodeHudWidget(string anchor, string label, Func<float> value)
 {
-    public string Anchor { get; } = anchor;
     public string Label { get; } = label;
     public Func<float> Value { get; } = value;
 }
