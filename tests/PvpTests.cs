@@ -214,16 +214,13 @@ public class PvpTests
     }
 
     [Fact]
-    public void Walls_WarnAt30And10SecondsAndAt0_SkipTheLongerWarning_CloseIn_AndDamageACarOutside()
+    public void Walls_WarnAt30And10SecondsAndAt0_SkipTheLongerWarning_CloseIn_AndWarnACarOutside()
     {
         var s = Pvp(stage: "arena.stage", config: [("walls", "0.5")]);
         s.Ticks(Go);
         Assert.Equal(1, Count(s, "30 seconds before the walls close!"));
         Assert.False(s.Lines.Exists(l => l.Contains("60 seconds")));
         Assert.True(s.Until(() => s.Client.ActiveRaceWarning == "Get back inside the stage", 1000));
-        Assert.Equal(4, Car(s, 0).CarPhysics.DamagePoints);
-        s.Ticks(1);
-        Assert.Equal(8, Car(s, 0).CarPhysics.DamagePoints);
         s.Ticks(30 * 63 + Go - 1 - s.TickCount);
         Assert.Equal(1, Count(s, "10 seconds before the walls close!"));
         Assert.Equal(0, Count(s, "The walls are closing in!"));

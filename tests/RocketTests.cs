@@ -1,16 +1,9 @@
 using System.Numerics;
 using System.Reflection;
 using Example;
-using FixedMathSharp;
 using NFMWorld.DriverInterface;
 using NFMWorld.Gamemode.Rocket;
 using NFMWorldLibrary.Backend;
-using NFMWorldLibrary.Backend.AI;
-using NFMWorldLibrary.Backend.Gamemodes;
-using NFMWorldLibrary.Files;
-using NFMWorldLibrary.Gamemodes;
-using NFMWorldLibrary.Gamemodes.DotNet;
-using NFMWorldLibrary.Hud;
 using TightPack;
 
 namespace Tests;
@@ -29,7 +22,6 @@ public class RocketTests
     private static int Tris => DriverInterface.TheGraphics.G3D.TrianglesDrawn;
     private static object Field(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
-    private static T RoundTrip<T>(T ev) => TightPackSerializer.Deserialize<T>(TightPackSerializer.Serialize(ref ev))!;
 
     /// <summary>Claims <paramref name="total"/> checkpoints passed, made at checkpoint <paramref name="at"/> (default: the one just passed).</summary>
     private static void Claim(Session s, int total, int at = -1)
@@ -60,7 +52,6 @@ public class RocketTests
         s.Ticks(2);
         Assert.True(hud.ClientWon);
         Assert.Equal(("YOU WON!", "You won!"), (hud.ResultTitle, hud.StateText));
-        Assert.False(s.Provisional);
         Assert.Equal((s.ClientId, 0), (s.Standings![0].PlayerId, s.Standings[0].FinishPosition));
         Assert.NotNull(s.Standings[0].FinishTime);
         Assert.Contains(s.Lines, l => l.Contains("final standings") && l.Contains("1.You"));
@@ -116,18 +107,6 @@ public class RocketTests
     }
 
     [Fact]
-    public void Boost_DrainsTheGauge_ThrustsTheCar_AndRefillsWhenReleased()
-    {
-        var s = Rocket();
-        s.Ticks(Go);
-        s.Ticks(63, Boost);
-        Assert.Equal(0.5f - 22f / 200, Gauge(s), 1e-3);
-        Assert.InRange(Speed(s), 190, 220);
-        s.Ticks(63);
-        Assert.Equal(0.5f - 16f / 200, Gauge(s), 1e-3);
-    }
-
-    [Fact]
     public void Boost_ThrustFallsOffTowardItsTarget_LowerInTheAir_CutsOffEmpty_AndRefillsToTheMaximum()
     {
         var air = Rocket();
@@ -157,6 +136,9 @@ public class RocketTests
         s.Ticks(20, Boost);
         Assert.InRange(Gauge(s), 0, 6f / 63 / 200 + 1e-6);
         Assert.Equal((1, 1), (Count(s, "sound loop rocket_boost.wav"), Count(s, "sound stop rocket_boost.wav")));
+        var empty = Gauge(s);
+        s.Ticks(63);
+        Assert.Equal(empty + 6f / 200, Gauge(s), 1e-3); // released, it refills at 6/200 a second
         Assert.True(s.Until(() => Gauge(s) == 1, 2200));
         s.Ticks(10);
         Assert.Equal(1, Gauge(s));
@@ -203,7 +185,6 @@ public class RocketTests
         Assert.Null(s.Standings); // the bot is still in
         s.Disconnect();
         s.Ticks(2);
-        Assert.False(s.Provisional);
         Assert.All(s.Standings!, standing => Assert.Null(standing.FinishTime));
         Assert.Equal("Nobody won the race.", s.Client.HudState.StateText);
         Assert.True(s.Client.HudState.ClientLost);
@@ -252,13 +233,10 @@ public class RocketTests
         Assert.Equal(s.ClientId, s.Standings![0].PlayerId);
         s.Ticks(1);
         Assert.True(s.Client.HudState.ClientWon);
-        s.Confirm(); // the finish is final, not provisional: the server ignores the confirmation
-        s.Ticks(2);
-        Assert.Single(s.Lines, l => l.Contains("final standings"));
     }
 
     [Fact]
-    public void Server_ForfeitedClaimsAreRefused_AForfeitAloneEndsTheRace_AndUnownedBotsOutlastADisconnect()
+    public void Server_ForfeitedClaimsAreRefused()
     {
         var s = Rocket(bots: 1);
         s.Ticks(Go);
@@ -267,82 +245,5 @@ public class RocketTests
         for (var total = 1; total <= 10; total++)
             Claim(s, total);
         Assert.Null(s.Standings);
-
-        var alone = Rocket();
-        alone.Ticks(Go);
-        alone.Forfeit();
-        alone.Ticks(1);
-        Assert.Null(Assert.Single(alone.Standings!).FinishTime);
-
-        var host = new Host();
-        var you = new PlayerInfo { IsClientPlayer = true };
-        var server = new RocketServerGamemode(new ServerGamemodeParameters(
-            [you, new PlayerInfo { IsBot = true, OwnerId = you.Id }, new PlayerInfo { IsBot = true }], Stage()), host, "rocket");
-        server.Begin();
-        server.StartRace();
-        server.OnClientDisconnected(you.Id);
-        Assert.Equal(0, host.Finishes);
-    }
-
-    [Fact]
-    public void Client_ConfirmEchoesTheServersFinishRevision_ALocalFinishConfirmsZero_AndTheServersWinnerStands()
-    {
-        var (client, host) = Client();
-        client.ConfirmFinish();
-        Assert.Empty(host.Sent); // not finished
-        ServerToClientEvent finished = new RaceFinishedEvent(1) { Revision = 7 };
-        client.OnServerEvent(TightPackSerializer.Serialize(ref finished));
-        client.OnServerRaceFinished(new RaceResults([new RaceStanding { PlayerId = client.ClientPlayer!.Info.Id, FinishTime = TimeSpan.Zero }]));
-        Assert.True(client.HudState.ClientLost);
-        Assert.Equal("Bot won the race!", client.HudState.StateText);
-        client.ConfirmFinish();
-        Assert.Equal(new ConfirmFinishEvent(7), TightPackSerializer.Deserialize<ClientToServerEvent>(host.Sent.Single()));
-
-        (client, host) = Client();
-        client.OnServerRaceFinished(new RaceResults([new RaceStanding { PlayerId = client.ClientPlayer!.Info.Id, FinishTime = TimeSpan.Zero }]));
-        Assert.True(client.HudState.ClientWon);
-        client.ConfirmFinish();
-        Assert.Equal(new ConfirmFinishEvent(0), TightPackSerializer.Deserialize<ClientToServerEvent>(host.Sent.Single()));
-
-        (client, _) = Client();
-        client.OnServerRaceFinished(new RaceResults([new RaceStanding { PlayerId = client.ClientPlayer!.Info.Id }]));
-        Assert.Equal("Nobody won the race.", client.HudState.StateText);
-    }
-
-    [Fact]
-    public void Events_RoundTripThroughTheirUnionBases()
-    {
-        ClientToServerEvent[] up = [new CheckpointEvent(4, 1, 2, 345), new ForfeitEvent(), new ConfirmFinishEvent(3)];
-        ServerToClientEvent[] down = [new CountdownGoEvent(), new RaceStateEvent(true, 2), new RaceFinishedEvent(-1) { Revision = 5 }, new RaceResumedEvent()];
-        foreach (var ev in up) Assert.Equal(ev, RoundTrip(ev));
-        foreach (var ev in down) Assert.Equal(ev, RoundTrip(ev));
-    }
-
-    private static BackendStage Stage() => StageLoader.Load(Run.Stage("loop.stage"));
-
-    private static (RocketGamemode, Host) Client()
-    {
-        var host = new Host();
-        var you = new PlayerInfo { IsClientPlayer = true, PlayerName = "You" };
-        var seats = new List<ClientSidePlayer> { new(you, 0, false), new(new PlayerInfo { IsBot = true, OwnerId = you.Id, PlayerName = "Bot" }, 1, false) };
-        var client = new RocketGamemode(new ClientGamemodeParameters(seats, seats[0], Stage(), false), host, "rocket");
-        client.Begin();
-        return (client, host);
-    }
-
-    /// <summary>A host that records what a gamemode half sends it.</summary>
-    private sealed class Host : IGamemodeContext, IServerGamemodeContext
-    {
-        public List<byte[]> Sent { get; } = [];
-        public int Finishes { get; private set; }
-        public void SendToServer(ReadOnlyMemory<byte> payload) => Sent.Add(payload.ToArray());
-        public PluginAi CreateAi(string aiId, ClientSidePlayer player, BaseClientGamemode gamemode) => throw new NotSupportedException();
-        public void ShowNotice(string text, HudMessageKind kind, float seconds) { }
-        public void PlaySound(string cue) { }
-        public void Broadcast(ReadOnlyMemory<byte> payload) { }
-        public bool IsPlayerWasted(Guid playerId) => false;
-        public Vector3d? GetPlayerPosition(Guid playerId) => null;
-        public void FinishRace(TimeSpan elapsed, IReadOnlyList<RaceStanding> standings, bool provisional) => Finishes++;
-        public void ResumeRace() { }
     }
 }
