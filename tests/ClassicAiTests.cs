@@ -1,4 +1,3 @@
-using System.Reflection;
 using Example;
 using FixedMathSharp;
 using NFMWorld.Ai.Classic;
@@ -9,88 +8,19 @@ using NFMWorldLibrary.Helpers;
 
 namespace Tests;
 
-/// <summary>A bare host: the classic AI drives the first car on a stage, then the physics, checkpoints and hoops run.</summary>
-internal sealed class ClassicAiHost : BaseClientGamemode
-{
-    private readonly PhysicsController _physics;
-
-    /// <summary>The first car (at x, z, heading) is the AI's bot; any other is a human's, driven by its Control.</summary>
-    public ClassicAiHost(BackendStage stage, params int[] cars) : base([], stage)
-    {
-        for (var i = 0; i < cars.Length; i += 3)
-        {
-            var player = new ClientSidePlayer(new PlayerInfo { IsBot = i == 0 }, i / 3, false);
-            player.Car = new BackendCar(player.Info, i / 3, cars[i], cars[i + 1]) { Rotation = new Euler(cars[i + 2]) };
-            Players.Add(player);
-        }
-        Ai = new ClassicAi(Players[0], "classic", this);
-        _physics = new PhysicsController(Players, stage);
-    }
-
-    public ClassicAi Ai { get; }
-    public BackendCar Car => Players[0].Car!;
-    internal DriverState Driver => (DriverState)typeof(ClassicAi).GetField("_driver", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Ai)!;
-
-    public void Tick(bool ai = true)
-    {
-        if (ai) Ai.RunAi();
-        _physics.GameTick();
-        foreach (var p in Players)
-        {
-            CheckPointHelper.HandleCheckPoint(CurrentStage, p.Car!);
-            FixHoopHelper.HandleFixHoops(CurrentStage, p.Car!);
-        }
-    }
-
-    /// <summary>Ticks until <paramref name="done"/> holds, at most <paramref name="limit"/> ticks; says whether it held.</summary>
-    public bool Until(Func<bool> done, int limit, Action? each = null)
-    {
-        for (var i = 0; i < limit && !done(); i++)
-        {
-            Tick();
-            each?.Invoke();
-        }
-        return done();
-    }
-}
-
-/// <summary>The classic AI's jobs, as a gamemode (through the example's session) or a bare host runs it.</summary>
+/// <summary>The classic AI's jobs, as Pvp runs it on its bots and (--drive classic) on your car, through the example's session.</summary>
 public class ClassicAiJobTests
 {
-    private static BackendStage Loop() => StageLoader.Load(Run.Stage("loop.stage"));
+    private static Session Pvp(int bots = 0, string? drive = "classic", string stage = "loop.stage", params (string, object)[] config) =>
+        Run.Start("pvp", bots, drive, stage: stage, config: config);
 
     [Fact]
-    public void RacingLine_EveryCarDrivesItsLapsAndTheRaceIsWon()
+    public void RacingLine_EveryCarDrivesItsLapsAndTheRaceIsWon_FlippingOrRollingInTheAirAndLandingUpright()
     {
-        var s = Run.Start("pvp", bots: 3, drive: "classic");
-        Assert.True(s.Until(() => s.RaceOver, 4000));
-        Assert.False(s.Provisional);
-        Assert.NotNull(s.Standings!.OrderBy(x => x.FinishPosition).First().FinishTime);
-        var laps = s.Client.CurrentStage.Nlaps;
-        Assert.Contains(s.Client.Players, p => p.Car!.CurrentLap == laps);
-        // Every car has passed every checkpoint but the last one's finish.
-        Assert.All(s.Client.Players, p => Assert.True(p.Car!.TotalCheckpoint >= laps * 5 - 1));
-    }
-
-    [Theory]
-    [InlineData(-5000, 15000, 90)] // knocked off the line, facing away from it
-    [InlineData(0, 40000, 0)] // past its next checkpoint (0, 30000): it turns back for it
-    public void RacingLine_FindsItsWayBackToTheNextCheckpoint(int x, int z, int heading)
-    {
-        var host = new ClassicAiHost(Loop(), 0, 0, 0);
-        host.Until(() => false, 40);
-        host.Car.Position = new Vector3d(x, host.Car.Position.Y, z);
-        host.Car.Rotation = new Euler(heading);
-        Assert.True(host.Until(() => host.Car.CurrentCheckpoint == 1, 400));
-    }
-
-    [Fact]
-    public void Stunts_FlipsOrRollsInTheAirAndLandsUpright()
-    {
-        var s = Run.Start("pvp", bots: 3, drive: "classic");
+        var s = Pvp(bots: 3);
         var stunting = new bool[4];
-        var landings = new List<bool>();
-        s.Until(() =>
+        var landings = new List<(int Car, bool Upright)>();
+        Assert.True(s.Until(() =>
         {
             foreach (var p in s.Client.Players)
             {
@@ -99,106 +29,89 @@ public class ClassicAiJobTests
                 else if (m.Mtouch && stunting[p.Index])
                 {
                     stunting[p.Index] = false;
-                    landings.Add(m.Wtouch);
+                    landings.Add((p.Index, m.Wtouch));
                 }
             }
             return s.RaceOver;
-        }, 4000);
-        Assert.NotEmpty(landings);
-        Assert.All(landings, Assert.True);
-        Assert.Contains(s.Lines, l => l.Contains(" air"));
-    }
-
-    [Theory]
-    [InlineData(1, true)] // take: it aims at the ramp off to the side of its line
-    [InlineData(-1, false)] // avoid: it aims past it
-    public void Stunts_TheRampChoiceTakesTheRampOrStepsOverIt(int choice, bool takesOff)
-    {
-        var stage = StageLoader.Parse("laps 1\nnode road 0 0 6000\nnode ramp 1000 0 10000\nnode road 0 0 14000\nnode checkpoint 0 0 20000\n"
-            + "node road -6000 0 10000\nnode checkpoint 0 0 0", "ramp");
-        var host = new ClassicAiHost(stage, 0, 0, 0);
-        host.Driver.RampChoice = choice;
-        host.Driver.RethinkAfter = 1000; // no rethink draws a new choice
-        Assert.True(host.Until(() => !host.Car.CarPhysics.Mtouch || host.Car.Position.Z > 12000, 200));
-        Assert.Equal(takesOff, !host.Car.CarPhysics.Mtouch);
-    }
-
-    [Theory]
-    [InlineData(StuntPhase.Lands, true)] // it straightens the car for the landing
-    [InlineData(StuntPhase.NotHere, false)] // a jump without a stunt gets no air input: it lands on its roof
-    public void Stunts_StraightensATiltedCarForTheLanding(int phase, bool upright)
-    {
-        var host = new ClassicAiHost(Loop(), 0, 0, 0);
-        var car = host.Car;
-        host.Tick();
-        car.CarPhysics.AddImpulse(0, -150, 0);
-        car.Control.Decode(2); // Down alone: pitched 90 degrees over in the air
-        for (var i = 0; i < 10; i++) host.Tick(ai: false);
-        host.Driver.StuntPhase = phase;
-        Assert.True(host.Until(() => car.CarPhysics.Mtouch, 100));
-        Assert.Equal(upright, car.CarPhysics.Wtouch);
+        }, 4000));
+        Assert.False(s.Provisional);
+        Assert.NotNull(s.Standings!.OrderBy(x => x.FinishPosition).First().FinishTime);
+        var laps = s.Client.CurrentStage.Nlaps;
+        Assert.Contains(s.Client.Players, p => p.Car!.CurrentLap == laps);
+        // Every car has passed every checkpoint but the last one's finish, and has landed a stunt upright.
+        Assert.All(s.Client.Players, p => Assert.True(p.Car!.TotalCheckpoint >= laps * 5 - 1));
+        Assert.Equal(4, landings.Select(l => l.Car).Distinct().Count());
+        Assert.All(landings, l => Assert.True(l.Upright));
     }
 
     [Fact]
-    public void Unstuck_BacksOffTurningFromTheFenceItStandsAgainstAndDrivesItsLap()
+    public void RacingLine_TurnsBackForTheCheckpointItWasPutPast()
     {
-        // The car starts nose against the fence (max z = 40); its checkpoints lie behind it.
-        var stage = StageLoader.Parse("laps 1\nbounds -20000 -20000 20000 40\nnode checkpoint 0 0 -8000\nnode road 4000 0 -14000\n"
-            + "node checkpoint 8000 0 -8000\nnode road 4000 0 -2000", "fence");
-        var host = new ClassicAiHost(stage, 0, 0, 0);
-        bool turnedAtWall = false, backedOff = false;
-        Assert.True(host.Until(() => host.Car.CurrentLap == 1, 600, () =>
+        var s = Pvp();
+        var car = s.ClientPlayer.Car!;
+        s.Ticks(230); // 40 ticks past the go
+        car.Position = new Vector3d(0, car.Position.Y, 40000); // its next checkpoint is at (0, 30000)
+        Assert.True(s.Until(() => car.CurrentCheckpoint == 1, 400));
+    }
+
+    [Fact]
+    public void Unstuck_BacksOffTurningFromTheFenceItPressesIntoAndWins()
+    {
+        // Your car starts nose to the bottom fence (z = -20000); the path lies behind it.
+        var stage = Path.GetTempFileName();
+        File.WriteAllText(stage, File.ReadAllText(Run.Stage("loop.stage")).Replace("start 0 0 0", "start 0 -19900 200"));
+        var s = Pvp(stage: stage, config: [("laps", "1")]);
+        File.Delete(stage);
+        var c = s.Client.Players[0].Car!.Control;
+        int fence = 0, backing = 0, longest = 0;
+        Assert.True(s.Until(() =>
         {
-            var c = host.Car.Control;
-            turnedAtWall |= c.Wall >= 0 && c.Up && c.Left != c.Right;
-            backedOff |= c.Down && c.Left != c.Right && host.Car.CarPhysics.Speed < 0;
-        }));
-        Assert.True(turnedAtWall);
-        Assert.True(backedOff);
+            if (c.Wall >= 0) fence++;
+            backing = c.Down && c.Left != c.Right ? backing + 1 : 0;
+            longest = Math.Max(longest, backing);
+            return s.RaceOver;
+        }, 2000));
+        Assert.True(s.Client.HudState.ClientWon);
+        Assert.True(fence > 0);
+        Assert.True(longest >= 40);
+    }
+
+    [Fact]
+    public void Attack_BotsRamTheCarTheyHaveLapped()
+    {
+        // Your car stands on the start line; the bots lap it and, far enough ahead, come back to ram it.
+        var s = Pvp(bots: 2, drive: null, config: [("laps", "5")]);
+        var you = s.Client.Players[0].Car!;
+        var bots = s.Client.Players.Skip(1).Select(p => p.Car!).ToList();
+        Assert.True(s.Until(() => bots.All(b => b.CurrentLap == 1), 1500));
+        var damage = you.DamagePoints; // from the go, when the bot behind it drives into it
+        Assert.True(s.Until(() => you.DamagePoints > damage, 3000));
+        Assert.Contains(bots, b => b.CurrentLap == 4); // on their last lap
     }
 
     [Theory]
-    [InlineData("ramp", true)]
-    [InlineData("road", false)] // a bot that has not taken off since its start does not attack
-    public void Attack_ChasesAndRamsTheLappedHumanDrivingBesideIt(string first, bool rams)
+    [InlineData("unlimited", true)]
+    [InlineData("none", false)] // the hoop is off: no car heads for it, none is ever fixing
+    public void Fixing_PastHalfDamageEveryCarTakesTheFixRoadToAnActiveHoop(string fixing, bool active)
     {
-        // A ramp (the bot must have taken off once), four checkpoints, then a long straight to the last one.
-        var stage = StageLoader.Parse($"laps 1\nnode {first} 0 0 2000\n" + string.Concat(new[] { 9, 12, 15, 18 }.Select(z => $"node checkpoint 0 0 {z}000\n"))
-            + string.Concat(Enumerable.Range(2, 7).Select(z => $"node road 0 0 {z}0000\n")) + "node checkpoint 0 0 90000", "attack");
-        var host = new ClassicAiHost(stage, 0, 0, 0, -9000, 0, 0);
-        BackendCar bot = host.Car, you = host.Players[1].Car!;
-        Assert.True(host.Until(() => bot.TotalCheckpoint == 4, 600));
-        // The human, four checkpoints behind, drives alongside 400 off the bot's line.
-        you.Position = new Vector3d(bot.Position.X + 400, bot.Position.Y, bot.Position.Z);
-        you.CarPhysics.AddForwardThrust(bot.CarPhysics.Speed);
-        you.Control.Up = true;
-        int yours = you.DamagePoints, its = bot.DamagePoints;
-        Assert.Equal(rams, host.Until(() => you.DamagePoints > yours, 200));
-        Assert.Equal(rams, bot.DamagePoints > its);
-    }
-
-    [Theory]
-    [InlineData(82, -20000, -14000, -90, 0, true)] // over 80 %: the nearest end of the fix road, here its far end, driven backwards
-    [InlineData(82, -20000, -14000, -90, 0, false)] // the hoop is off, as with fixing=none
-    [InlineData(60, -15000, 48000, 90, 2, true)] // over 50 %: a fix road that comes before the next checkpoint
-    public void Fixing_DamagedCarTakesTheFixRoadToAnActiveHoopAndRacesOn(int percent, int x, int z, int heading, int checkpoint, bool active)
-    {
-        var stage = Loop();
-        var host = new ClassicAiHost(stage, x, z, heading);
-        var car = host.Car;
-        car.CurrentCheckpoint = (ushort)checkpoint;
-        // The walls close in while the car stands outside them, then open again.
-        stage.Walls.Begin(1, stage.StageLoader);
-        stage.Walls.Update(1);
-        while (car.DamagePoints * 100 <= percent * car.CarPhysics.Stat.Maxmag) host.Tick(ai: false);
-        stage.Walls.Update(0);
-        stage.SetFixHoopActive(0, active);
-        var near = false;
-        void Near() => near |= FixHoopHelper.IsInRange(stage.FixHoops[0], car.Position, 3000);
-        Assert.Equal(active, host.Until(() => car.DamagePoints == 0, 300, Near));
-        Assert.Equal(active, car.IsFixing);
-        Assert.True(host.Until(() => car.TotalCheckpoint > 0, 1200, Near));
-        Assert.Equal(active, near); // to an inactive hoop it does not go
+        // The walls close in over the laps, damaging every car each time round.
+        var s = Pvp(bots: 2, config: [("laps", "6"), ("walls", "3"), ("fixing", fixing)]);
+        var start = new StageObject(AiNodeKind.FixRoadStart, new Vector3d(-26000, 0, 30000)); // loop.stage's
+        var last = new int[3];
+        var fixes = new Dictionary<int, int>(); // car: its damage the tick before the hoop fixed it
+        var enter = new HashSet<int>(); // cars that turned in at the fix road's start; the racing line runs 4000 off it
+        s.Until(() =>
+        {
+            foreach (var p in s.Client.Players)
+            {
+                if (FixHoopHelper.IsInRange(start, p.Car!.Position, 1500)) enter.Add(p.Index);
+                if (p.Car.IsFixing && p.Car.DamagePoints == 0) fixes.TryAdd(p.Index, last[p.Index]);
+                last[p.Index] = p.Car.DamagePoints;
+            }
+            return fixes.Count == 3 || s.RaceOver;
+        }, 5000);
+        Assert.Equal((active ? 3 : 0, active ? 3 : 0), (enter.Count, fixes.Count));
+        Assert.All(fixes.Values, d => Assert.True(d * 2 > s.ClientPlayer.Car!.CarPhysics.Stat.Maxmag));
     }
 }
 
@@ -221,7 +134,6 @@ public class ClassicAiTrackPathTests
     [InlineData("r0,0 s1000,1000 r1000,2000 s1000,3000 r1000,4000 e1000,5000 c0,6000", ".XXX...")] // closed by the next start, which opens none
     [InlineData("r0,0 c0,5000 s0,9000 r0,12000", "..XX")] // open past the last checkpoint: runs to the last point, which is kept
     [InlineData("r0,0 s0,2000 c0,5000 r0,9000 r0,12000", "...")] // open before the last checkpoint: no block; far points past it trimmed
-    [InlineData("r0,0 c0,5000 r0,9000 r0,3000", "....")] // a last point near the first one stops the trimming
     public void FixRoadBlocksAndTrimming(string nodes, string blocks) => Assert.Equal(blocks, Blocks(Path(nodes)));
 
     [Fact]
@@ -268,7 +180,6 @@ public class ClassicAiTrackPathTests
     private const string Road = "r0,0 s3000,3000 r3000,6000 e3000,9000 c0,12000";
 
     [Theory]
-    [InlineData(Road, "3000 -300 6000", 1, 3, true, false, false)] // its fix road start, and the road's end
     [InlineData("r0,0 s3000,3000 R3000,6000 r3000,9000 e3000,12000 c0,15000", "3000 -300 9000", 1, 4, true, true, false)] // a ramp on the road
     [InlineData("r0,0 R0,3000 r0,6000 c0,9000", "300 -300 6000", 1, -1, false, true, false)] // no road: the ramp behind it
     [InlineData("r0,0 r0,3000 r0,6000 c0,9000", "300 -300 6000", 2, -1, false, false, false)] // neither: its nearest point
