@@ -50,7 +50,7 @@ public static class DriverInterface
     }
 }
 
-/// <summary>A loaded clip or one of its instances. Play() plays once; Loop() repeats until Stop().</summary>
+/// <summary>A loaded clip or one of its instances. Play() plays once (an instance created with loop repeats); Loop() repeats until Stop().</summary>
 public interface ISoundClip : IDisposable
 {
     ISoundClip CreateSpatialInstance(bool loop);
@@ -61,7 +61,7 @@ public interface ISoundClip : IDisposable
     bool IsActive { get; }
 }
 
-public sealed class SoundClip(string name, long lengthTicks) : ISoundClip
+public sealed class SoundClip(string name, long lengthTicks, bool loop = false) : ISoundClip
 {
     private long _started;
 
@@ -71,11 +71,11 @@ public sealed class SoundClip(string name, long lengthTicks) : ISoundClip
 
     public bool IsActive => Playing && (Looping || DriverInterface.Ticks - _started < lengthTicks);
 
-    public ISoundClip CreateSpatialInstance(bool loop) => new SoundClip(name, lengthTicks);
+    public ISoundClip CreateSpatialInstance(bool loop) => new SoundClip(name, lengthTicks, loop);
 
     public void SetPosition(Vector3 position) => Position = position;
 
-    public void Play() => Start(false, "play");
+    public void Play() => Start(loop, "play");
 
     public void Loop() => Start(true, "loop");
 

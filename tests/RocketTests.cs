@@ -23,13 +23,14 @@ public class RocketTests
     private static object Field(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
-    /// <summary>Claims <paramref name="total"/> checkpoints passed, made at checkpoint <paramref name="at"/> (default: the one just passed).</summary>
-    private static void Claim(Session s, int total, int at = -1)
+    /// <summary>Claims <paramref name="total"/> checkpoints passed, made at checkpoint <paramref name="at"/> (default: the one just passed),
+    /// for the racer in <paramref name="seat"/> as if it were its own client, reporting first place.</summary>
+    private static void Claim(Session s, int total, int at = -1, int seat = 0)
     {
         var checkpoints = s.Server.CurrentStage.Checkpoints;
-        Car(s).Position = checkpoints[at < 0 ? (total - 1) % 5 : at].Position;
+        s.Client.Players[seat].Car!.Position = checkpoints[at < 0 ? (total - 1) % 5 : at].Position;
         ClientToServerEvent ev = new CheckpointEvent((ushort)(total % 5), (byte)(total / 5), 0, 0);
-        s.Server.OnClientEvent(s.ClientId, TightPackSerializer.Serialize(ref ev));
+        s.Server.OnClientEvent(s.Players[seat].Id, TightPackSerializer.Serialize(ref ev));
     }
 
     [Fact]
@@ -233,6 +234,18 @@ public class RocketTests
         Assert.Equal(s.ClientId, s.Standings![0].PlayerId);
         s.Ticks(1);
         Assert.True(s.Client.HudState.ClientWon);
+    }
+
+    [Fact]
+    public void Server_RanksATieOnProgressByWhoGotThereFirst_NotByThePlacementClaimed()
+    {
+        var s = Rocket(bots: 2);
+        s.Ticks(Go);
+        Claim(s, 1, seat: 1);
+        Claim(s, 1); // second there, though it reports first place
+        for (var total = 1; total <= 10; total++)
+            Claim(s, total, seat: 2);
+        Assert.Equal(new[] { 2, 1, 0 }.Select(seat => s.Players[seat].Id), s.Standings!.Select(x => x.PlayerId));
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public sealed class RaceProgress
     public byte Lap { get; set; }
     /// <summary>Next checkpoint, by the accepted claims.</summary>
     public ushort Checkpoint { get; set; }
-    /// <summary>The placement the client last reported (0 = leader).</summary>
+    /// <summary>The racer's placement (0 = leader), as the server ranks it.</summary>
     public int Position { get; set; }
     public bool Forfeited { get; set; }
     /// <summary>The server tick the car went out (wasted or forfeited), or -1 while it runs.</summary>

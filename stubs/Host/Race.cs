@@ -102,7 +102,7 @@ public static class StandardRace
     }
 
     /// <summary>Final standings in seat order of <paramref name="players"/>: the winner, then racers by laps and
-    /// checkpoints (ties by their reported position), then forfeited or wasted cars, the latest out first.
+    /// checkpoints (ties by their position), then forfeited or wasted cars, the latest out first.
     /// The winner and every car still running get a finish time; the cars out get none.</summary>
     public static RaceStanding[] BuildStandings(IReadOnlyList<PlayerInfo> players, IReadOnlyList<RaceProgress> progress, Guid? winner) =>
         players

@@ -130,7 +130,7 @@ public sealed class RocketFx : IDisposable
                 state.BurstMag[v] = 15f + Random.Shared.NextSingle() * 15f;
         }
         // Plays even when the car has no state here; only the ground burst is skipped then.
-        var instance = _jumpSound?.CreateSpatialInstance(loop: true);
+        var instance = _jumpSound?.CreateSpatialInstance(loop: false);
         if (instance == null) return;
         instance.SetPosition(CarCenter(car));
         instance.Play();

@@ -93,6 +93,7 @@ public sealed class RocketGamemode : PluginGamemode
         _clientTick = 0;
         _receivedFinish = false;
         _finishRevision = 0;
+        _clientBoost = (float)Tuning.BoostStart;
         HudState.StateText = null;
         HudState.ResultTitle = null;
         HudState.StateTextEndsAt = null;

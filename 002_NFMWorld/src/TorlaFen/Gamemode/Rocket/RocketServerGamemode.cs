@@ -123,14 +123,15 @@ public sealed class RocketServerGamemode : PluginServerGamemode
             case ForfeitEvent:
                 Forfeit(clientId);
                 return;
-            case CheckpointEvent { Index: var index, Lap: var lap, Placement: var placement }:
+            case CheckpointEvent { Index: var index, Lap: var lap }:
                 if (!_perPlayer.TryGetValue(clientId, out var info) || info.Progress.Forfeited || _state == RocketServerState.Finished) return;
                 var progress = info.Progress;
                 if (!StandardRace.IsPlausibleCheckpoint(index, lap, progress.Checkpoint, progress.Lap, CurrentStage.Checkpoints.Count, CurrentStage.Nlaps,
                         GetPlayerPosition(clientId), CurrentStage.Checkpoints)) return;
                 progress.Lap = lap;
                 progress.Checkpoint = index;
-                progress.Position = placement;
+                // Ties on progress go by arrival: every racer already at or past this checkpoint is ahead.
+                progress.Position = _perPlayer.Values.Count(other => other != info && (other.Progress.Lap, other.Progress.Checkpoint).CompareTo((lap, index)) >= 0);
                 if ((int)lap >= CurrentStage.Nlaps) EndRace(clientId);
                 break;
         }
