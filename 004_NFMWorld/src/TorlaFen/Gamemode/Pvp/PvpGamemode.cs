@@ -334,6 +334,7 @@ public class PvpGamemode : PluginGamemode
             case RaceResumedEvent:
                 _state = GamemodeState.InProgress;
                 _receivedFinish = false;
+                _finishRevision = 0;
                 _survivalFinish = false;
                 Results = null;
                 HudState.Finished = false;
