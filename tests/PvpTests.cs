@@ -4,7 +4,7 @@ using NFMWorld.Gamemode.Pvp;
 using NFMWorldLibrary.Backend;
 using NFMWorldLibrary.Files;
 using NFMWorldLibrary.Gamemodes;
-using TightPack;
+using MemoryPack;
 
 namespace Tests;
 
@@ -20,7 +20,7 @@ public class PvpTests
     private static int Count(Session s, string text) => s.Lines.Count(l => l.EndsWith(text) || text == "notice" && l.Contains(text));
 
     private static void Send(Session s, ClientToServerEvent ev, Guid? from = null) =>
-        s.Server.OnClientEvent(from ?? s.ClientId, TightPackSerializer.Serialize(ref ev));
+        s.Server.OnClientEvent(from ?? s.ClientId, MemoryPackSerializer.Serialize(in ev));
 
     private static void Put(BackendCar car, Vector3d at, int dx = 0, int dz = 0) =>
         car.Position = new Vector3d(at.X + dx, car.Position.Y, at.Z + dz);

@@ -4,7 +4,7 @@ using Example;
 using NFMWorld.DriverInterface;
 using NFMWorld.Gamemode.Rocket;
 using NFMWorldLibrary.Backend;
-using TightPack;
+using MemoryPack;
 
 namespace Tests;
 
@@ -30,7 +30,7 @@ public class RocketTests
         var checkpoints = s.Server.CurrentStage.Checkpoints;
         s.Client.Players[seat].Car!.Position = checkpoints[at < 0 ? (total - 1) % 5 : at].Position;
         ClientToServerEvent ev = new CheckpointEvent((ushort)(total % 5), (byte)(total / 5), 0, 0);
-        s.Server.OnClientEvent(s.Players[seat].Id, TightPackSerializer.Serialize(ref ev));
+        s.Server.OnClientEvent(s.Players[seat].Id, MemoryPackSerializer.Serialize(in ev));
     }
 
     [Fact]

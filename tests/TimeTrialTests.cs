@@ -5,7 +5,7 @@ using NFMWorldLibrary.Backend;
 using NFMWorldLibrary.Files;
 using NFMWorldLibrary.Gamemodes.DotNet;
 using NFMWorldLibrary.Hud;
-using TightPack;
+using MemoryPack;
 
 namespace Tests;
 
@@ -199,7 +199,7 @@ public class TimeTrialTests
     {
         var s = Start(drive: null, bots: 2, joinAfter: int.MaxValue); // the server alone; the test plays its clients
         Guid you = s.Players[0].Id, a = s.Players[1].Id, b = s.Players[2].Id;
-        void Send(Guid id, ClientToServerEvent e) => s.Server.OnClientEvent(id, TightPackSerializer.Serialize(ref e));
+        void Send(Guid id, ClientToServerEvent e) => s.Server.OnClientEvent(id, MemoryPackSerializer.Serialize(in e));
 
         Send(a, new FinishedEvent()); // during the countdown
         s.Ticks(189);
@@ -254,7 +254,7 @@ public class TimeTrialTests
         s = Start(drive: null, config: ("simulation", true));
         s.Tick();
         ClientToServerEvent finished = new FinishedEvent();
-        s.Server.OnClientEvent(s.ClientId, TightPackSerializer.Serialize(ref finished));
+        s.Server.OnClientEvent(s.ClientId, MemoryPackSerializer.Serialize(in finished));
         Assert.NotNull(s.Standings);
     }
 }

@@ -1,8 +1,8 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.TimeTrial;
 
-[TightPackable]
-[TightPackUnion(0, typeof(FinishedEvent))]
-[TightPackUnion(1, typeof(ForfeitEvent))]
+[MemoryPackable]
+[MemoryPackUnion(0, typeof(FinishedEvent))]
+[MemoryPackUnion(1, typeof(ForfeitEvent))]
 public abstract partial record ClientToServerEvent;

@@ -201,7 +201,7 @@ public class TimeTrialGamemode : PluginGamemode
         // State payloads only matter in non-simulation multiplayer on a stage that has
         // checkpoints. An undecodable payload is ignored.
         if (!_multiplayer || _simulation || _state == TimeTrialState.Unavailable
-            || TightPack.TightPackSerializer.Deserialize<RaceStateEvent>(payload) is not { } state)
+            || MemoryPack.MemoryPackSerializer.Deserialize<RaceStateEvent>(payload) is not { } state)
         {
             return;
         }

@@ -65,7 +65,7 @@ public class TimeTrialServerGamemode : PluginServerGamemode
         // The countdown value is only meaningful during the countdown. Both InProgress and
         // Finished report as in progress.
         var state = new RaceStateEvent(_state != TimeTrialState.Countdown, _state == TimeTrialState.Countdown ? _countdown : 0);
-        return (ReadOnlyMemory<byte>)TightPack.TightPackSerializer.Serialize(ref state);
+        return (ReadOnlyMemory<byte>)MemoryPack.MemoryPackSerializer.Serialize(in state);
     }
 
     public override void GameTick()
@@ -94,7 +94,7 @@ public class TimeTrialServerGamemode : PluginServerGamemode
     public override void OnClientEvent(Guid clientId, ReadOnlySpan<byte> payload)
     {
         base.OnClientEvent(clientId, payload);
-        switch (TightPack.TightPackSerializer.Deserialize<ClientToServerEvent>(payload))
+        switch (MemoryPack.MemoryPackSerializer.Deserialize<ClientToServerEvent>(payload))
         {
             case ForfeitEvent:
                 // A forfeit is treated exactly like leaving.

@@ -9,7 +9,7 @@ using NFMWorldLibrary.Files;
 using NFMWorldLibrary.Hud;
 using NFMWorldLibrary.Multiplayer;
 using System.Runtime.CompilerServices;
-using TightPack;
+using MemoryPack;
 using Driver = NFMWorld.DriverInterface.DriverInterface;
 
 namespace NFMWorldLibrary.Gamemodes.DotNet;
@@ -54,7 +54,7 @@ public abstract class PluginGamemode(ClientGamemodeParameters parameters, IGamem
     public virtual void OnServerRaceFinished(RaceResults results) => Results = results;
     public virtual IReadOnlyList<GamemodeHudWidget> GetHudWidgets() => [];
 
-    protected void SendServerEvent<T>(T ev) => context.SendToServer(TightPackSerializer.Serialize(ref ev));
+    protected void SendServerEvent<T>(T ev) => context.SendToServer(MemoryPackSerializer.Serialize(in ev));
 
     /// <summary>Creates the AI <paramref name="aiId"/> through the host and drives <paramref name="player"/> with it,
     /// replacing any AI the player had.</summary>
@@ -95,7 +95,9 @@ public abstract class PluginServerGamemode(ServerGamemodeParameters parameters, 
     public virtual void OnClientEvent(Guid clientId, ReadOnlySpan<byte> payload) { }
     public virtual void OnClientDisconnected(Guid clientId) { }
 
-    protected void BroadcastEvent<T>(T ev) => context.Broadcast(TightPackSerializer.Serialize(ref ev));
+    /// <summary>A record is sent as its union base, if it has one, so that clients read it as that base.</summary>
+    protected void BroadcastEvent<T>(T ev) => context.Broadcast(MemoryPackSerializer.Serialize(
+        typeof(T).BaseType is { } baseType && baseType.IsDefined(typeof(MemoryPackUnionAttribute), false) ? baseType : typeof(T), ev));
     protected bool IsPlayerWasted(Guid playerId) => context.IsPlayerWasted(playerId);
     protected Vector3d? GetPlayerPosition(Guid playerId) => context.GetPlayerPosition(playerId);
     protected void ResumeRace() => context.ResumeRace();

@@ -12,7 +12,7 @@ using NFMWorldLibrary.Gamemodes.DotNet;
 using NFMWorldLibrary.Helpers;
 using NFMWorldLibrary.Util;
 
-using TightPack;
+using MemoryPack;
 
 
 namespace NFMWorld.Gamemode.Rocket;
@@ -422,13 +422,13 @@ public sealed class RocketGamemode : PluginGamemode
     public override void OnServerEvent(ReadOnlySpan<byte> payload)
     {
         base.OnServerEvent(payload);
-        Apply(TightPackSerializer.Deserialize<ServerToClientEvent>(payload)!);
+        Apply(MemoryPackSerializer.Deserialize<ServerToClientEvent>(payload)!);
     }
 
     public override void OnServerState(ReadOnlySpan<byte> payload)
     {
         base.OnServerState(payload);
-        Apply(TightPackSerializer.Deserialize<ServerToClientEvent>(payload)!);
+        Apply(MemoryPackSerializer.Deserialize<ServerToClientEvent>(payload)!);
     }
 
     private void Apply(ServerToClientEvent ev)

@@ -10,7 +10,7 @@ using NFMWorldLibrary.Backend.Gamemodes;
 using NFMWorldLibrary.Gamemodes;
 using NFMWorldLibrary.Gamemodes.DotNet;
 using NFMWorldLibrary.Multiplayer;
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Rocket;
 
@@ -100,14 +100,14 @@ public sealed class RocketServerGamemode : PluginServerGamemode
         ServerToClientEvent ev = _state == RocketServerState.Finished
             ? new RaceFinishedEvent(_winnerSlot) { Revision = _finishRevision }
             : new RaceStateEvent(_state == RocketServerState.InProgress, _state == RocketServerState.Countdown ? _countdown : 0);
-        return (ReadOnlyMemory<byte>)TightPackSerializer.Serialize(ref ev);
+        return (ReadOnlyMemory<byte>)MemoryPackSerializer.Serialize(in ev);
     }
 
     /// <inheritdoc />
     public override void OnClientEvent(Guid clientId, ReadOnlySpan<byte> payload)
     {
         base.OnClientEvent(clientId, payload);
-        ClientToServerEvent cev = TightPackSerializer.Deserialize<ClientToServerEvent>(payload);
+        ClientToServerEvent cev = MemoryPackSerializer.Deserialize<ClientToServerEvent>(payload);
         switch (cev)
         {
             case ConfirmFinishEvent c:

@@ -1,10 +1,10 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp
 {
     /// <summary>
     /// Server -> client: the countdown reached 0, go!
     /// </summary>
-    [TightPackable]
+    [MemoryPackable]
     public partial record CountdownGoEvent : ServerToClientEvent;
 }

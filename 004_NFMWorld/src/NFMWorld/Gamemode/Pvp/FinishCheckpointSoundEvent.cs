@@ -1,6 +1,6 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp;
 
-[TightPackable]
+[MemoryPackable]
 public partial record FinishCheckpointSoundEvent(ushort Index) : ServerToClientEvent;

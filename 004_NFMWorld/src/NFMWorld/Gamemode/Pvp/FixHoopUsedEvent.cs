@@ -1,4 +1,4 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp
 {
@@ -6,7 +6,7 @@ namespace NFMWorld.Gamemode.Pvp
     /// Server -> client: a specific racer just used a fix hoop, so their remaining
     /// count changed.
     /// </summary>
-    [TightPackable]
+    [MemoryPackable]
     public partial record FixHoopUsedEvent(
         int RacerSlot,
         int Hoop,

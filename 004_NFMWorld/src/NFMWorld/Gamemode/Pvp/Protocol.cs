@@ -1,13 +1,13 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp;
 
-[TightPackable]
-[TightPackUnion(0, typeof(CheckpointEvent))]
-[TightPackUnion(1, typeof(ForfeitEvent))]
-[TightPackUnion(2, typeof(ConfirmFinishEvent))]
-[TightPackUnion(3, typeof(UseFixHoopEvent))]
-[TightPackUnion(4, typeof(BotCheckpointEvent))]
+[MemoryPackable]
+[MemoryPackUnion(0, typeof(CheckpointEvent))]
+[MemoryPackUnion(1, typeof(ForfeitEvent))]
+[MemoryPackUnion(2, typeof(ConfirmFinishEvent))]
+[MemoryPackUnion(3, typeof(UseFixHoopEvent))]
+[MemoryPackUnion(4, typeof(BotCheckpointEvent))]
 public abstract partial record ClientToServerEvent;
 
 /// <summary>
@@ -17,7 +17,7 @@ public abstract partial record ClientToServerEvent;
 /// <param name="Lap">0 - 255</param>
 /// <param name="Placement">0 - 16777215</param>
 /// <param name="Tick">0 - 16777215, ~39 hours at 120 Hz</param>
-[TightPackable]
+[MemoryPackable]
 public partial record CheckpointEvent
 (
     ushort Index,
@@ -26,28 +26,28 @@ public partial record CheckpointEvent
     int Tick
 ) : ClientToServerEvent;
 
-[TightPackable]
+[MemoryPackable]
 public partial record BotCheckpointEvent
 (
     int RacerSlot,
     CheckpointEvent Progress
 ) : ClientToServerEvent;
 
-[TightPackable]
+[MemoryPackable]
 public partial record UseFixHoopEvent
 (
     int RacerSlot,
     int Hoop
 ) : ClientToServerEvent;
 
-[TightPackable]
+[MemoryPackable]
 public partial record ForfeitEvent() : ClientToServerEvent;
 
 /// <summary>
 /// Confirming that the racer has finished on the client.
 /// </summary>
 /// <param name="Revision">0 - 2147483647</param>
-[TightPackable]
+[MemoryPackable]
 public partial record ConfirmFinishEvent
 (
     int Revision

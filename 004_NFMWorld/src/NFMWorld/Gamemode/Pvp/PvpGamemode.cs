@@ -8,7 +8,7 @@ using NFMWorldLibrary.Gamemodes.DotNet;
 using NFMWorldLibrary.Helpers;
 using NFMWorldLibrary.Hud;
 using NFMWorldLibrary.Util;
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp;
 
@@ -309,13 +309,13 @@ public class PvpGamemode : PluginGamemode
     public override void OnServerEvent(ReadOnlySpan<byte> payload)
     {
         base.OnServerEvent(payload);
-        Apply(TightPackSerializer.Deserialize<ServerToClientEvent>(payload));
+        Apply(MemoryPackSerializer.Deserialize<ServerToClientEvent>(payload));
     }
 
     public override void OnServerState(ReadOnlySpan<byte> payload)
     {
         base.OnServerState(payload);
-        Apply(TightPackSerializer.Deserialize<ServerToClientEvent>(payload));
+        Apply(MemoryPackSerializer.Deserialize<ServerToClientEvent>(payload));
     }
 
     private void Apply(ServerToClientEvent ev)
@@ -369,7 +369,7 @@ public class PvpGamemode : PluginGamemode
                 // state.
                 for (var i = 0; i < Math.Min(e.Remaining.Length, CurrentStage.FixHoops.Count); i++)
                     if (e.Remaining[i] == 0) CurrentStage.SetFixHoopActive(i, false);
-                Apply(TightPackSerializer.Deserialize<ServerToClientEvent>(e.RaceState));
+                Apply(MemoryPackSerializer.Deserialize<ServerToClientEvent>(e.RaceState));
                 break;
             case FixHoopUsedEvent e:
                 if (Players[e.RacerSlot].Car is { } usedCar) usedCar.Fix();

@@ -8,7 +8,7 @@ using NFMWorldLibrary.Helpers;
 using NFMWorldLibrary.Multiplayer;
 using NFMWorldLibrary.Util;
 
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp;
 
@@ -118,14 +118,14 @@ public class PvpServerGamemode : PluginServerGamemode
                 _state == ServerGamemodeState.Countdown ? _countdown : 0);
 
         // and refresh the match's fix hoops too, so a join mid-race sees only what is really left
-        var stateData = TightPackSerializer.Serialize(ref state);
+        var stateData = MemoryPackSerializer.Serialize(in state);
 
         if (_remainingFixes.Length != 0)
         {
             // The snapshot wraps the serialized race state, so the client unpacks both.
             ServerToClientEvent snapshot = new FixHoopSnapshotEvent(stateData, _remainingFixes);
 
-            return TightPackSerializer.Serialize(ref snapshot);
+            return MemoryPackSerializer.Serialize(in snapshot);
         }
 
         return stateData;
@@ -478,7 +478,7 @@ public class PvpServerGamemode : PluginServerGamemode
     {
         base.OnClientEvent(clientId, payload);
 
-        var evt = TightPackSerializer.Deserialize<ClientToServerEvent>(payload);
+        var evt = MemoryPackSerializer.Deserialize<ClientToServerEvent>(payload);
 
         switch (evt)
         {

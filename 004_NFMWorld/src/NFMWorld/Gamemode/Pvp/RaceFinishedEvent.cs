@@ -1,4 +1,4 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp
 {
@@ -8,7 +8,7 @@ namespace NFMWorld.Gamemode.Pvp
     /// <para><see cref="WastedVictory"/> and <see cref="LastCarStanding"/> tell the
     /// client how the race was won.</para>
     /// </summary>
-    [TightPackable]
+    [MemoryPackable]
     public partial record RaceFinishedEvent(
         int WinnerSlot,
         bool WastedVictory,

@@ -1,10 +1,10 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp
 {
     /// <summary>
     /// Server -> client: the race has started again after a round break.
     /// </summary>
-    [TightPackable]
+    [MemoryPackable]
     public partial record RaceResumedEvent : ServerToClientEvent;
 }

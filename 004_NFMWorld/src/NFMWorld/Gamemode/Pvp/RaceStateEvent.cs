@@ -1,11 +1,11 @@
-using TightPack;
+using MemoryPack;
 
 namespace NFMWorld.Gamemode.Pvp
 {
     /// <summary>
     /// Server -> client: whether the race is in progress and the current countdown.
     /// </summary>
-    [TightPackable]
+    [MemoryPackable]
     public partial record RaceStateEvent(
         bool InProgress,
         int Countdown
