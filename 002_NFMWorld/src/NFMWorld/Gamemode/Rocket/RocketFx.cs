@@ -38,7 +38,7 @@ public sealed class RocketFx : IDisposable
         public int[] DustStage = new int[PuffCapacity];
         public float[] DustScx = new float[PuffCapacity], DustScz = new float[PuffCapacity];
         /// <summary>8 radial vertices per puff, indexed by particle and vertex.</summary>
-        public float[,] DustMag = new float[PuffCapacity, 8];
+        public float[,] DustMag = new float[PuffCapacity, PuffVertices];
         /// <summary>
         /// AppendFan reads exactly eight radii, so this length and DustMag's second dimension must
         /// stay eight.
@@ -126,7 +126,7 @@ public sealed class RocketFx : IDisposable
             // Restarts the burst from stage 1 even if one is already playing.
             state.BurstStage = 1;
             // Per-vertex radii are frozen at emission so the burst keeps its shape.
-            for (var v = 0; v < 8; v++)
+            for (var v = 0; v < PuffVertices; v++)
                 state.BurstMag[v] = 15f + Random.Shared.NextSingle() * 15f;
         }
         // Plays even when the car has no state here; only the ground burst is skipped then.
@@ -172,7 +172,7 @@ public sealed class RocketFx : IDisposable
             state.DustScx[slot] = -noseDir.X * 0.6f;
             state.DustScz[slot] = -noseDir.Z * 0.6f;
             // Rough edge: each radius wobbles independently at emission.
-            for (var v = 0; v < 8; v++)
+            for (var v = 0; v < PuffVertices; v++)
                 state.DustMag[slot, v] = 1.5f + Random.Shared.NextSingle() * 50f;
         }
     }
@@ -186,7 +186,7 @@ public sealed class RocketFx : IDisposable
         {
             if (state.DustStage[slot] == 0) continue;
             // Smooth the ring with a wrap-around 1-2-1 blur.
-            for (var v = 0; v < 8; v++)
+            for (var v = 0; v < PuffVertices; v++)
             {
                 var prev = v == 0 ? 7 : v - 1;
                 var next = v == 7 ? 0 : v + 1;
@@ -225,14 +225,14 @@ public sealed class RocketFx : IDisposable
         indices.Clear();
 
         // DustMag is a 2D array, so each puff's row is copied here to pass it as a span.
-        Span<float> mag = stackalloc float[8];
+        Span<float> mag = stackalloc float[PuffVertices];
         for (var c = 0; c < _states.Length; c++)
         {
             var state = _states[c];
             for (var i = 0; i < PuffCapacity; i++)
             {
                 if (state.DustStage[i] == 0) continue;
-                for (var v = 0; v < 8; v++)
+                for (var v = 0; v < PuffVertices; v++)
                     mag[v] = state.DustMag[i, v];
                 AppendFan(state.DustX[i], state.DustY[i], state.DustZ[i], mag, DustColor(state.DustStage[i]),
                     FadeAlpha(state.DustStage[i]), positions, colors, indices);
@@ -267,7 +267,7 @@ public sealed class RocketFx : IDisposable
     }
 
     /// <summary>Sprite-style fade: the puff drops one step of the base alpha per stage.</summary>
-    private static byte FadeAlpha(int stage) => (byte)(160 * (8 - stage + 1) / 8);
+    private static byte FadeAlpha(int stage) => (byte)(160 * (PuffLifeStages - stage + 1) / PuffLifeStages);
 
     /// <summary>
     /// Builds a flat fan of nine vertices, the centre plus eight rim points 45 degrees apart, and
@@ -276,21 +276,21 @@ public sealed class RocketFx : IDisposable
     private static void AppendFan(float cx, float cy, float cz, ReadOnlySpan<float> mag, Color baseColor, byte alpha,
         List<Vector3> positions, List<Color> colors, List<int> indices)
     {
-        var color = new Color((int)baseColor.R, baseColor.G, baseColor.B, alpha);
+        var color = new Color(baseColor.R, baseColor.G, baseColor.B, alpha);
         var start = positions.Count;
         positions.Add(new Vector3(cx, cy, cz));
         colors.Add(color);
 
-        for (var v = 0; v < 8; v++)
+        for (var v = 0; v < PuffVertices; v++)
         {
             var angle = v * MathF.PI / 4f;
             positions.Add(new Vector3(cx + mag[v] * MathF.Cos(angle), cy, cz + mag[v] * MathF.Sin(angle)));
             colors.Add(color);
         }
-        for (var v = 0; v < 8; v++)
+        for (var v = 0; v < PuffVertices; v++)
         {
             // The last triangle closes the ring: with start 0 it is (0, 8, 1).
-            var next = v + 1 == 8 ? 0 : v + 1;
+            var next = v + 1 == PuffVertices ? 0 : v + 1;
             indices.Add(start);
             indices.Add(start + 1 + v);
             indices.Add(start + 1 + next);
