@@ -155,7 +155,7 @@ public sealed class RocketGamemode : PluginGamemode
 
                 _physics.GameTick();
 
-                bool checkedpoint = false;
+                bool checkpointPassed = false;
                 foreach (var player in Players)
                 {
                     var car = player.Car;
@@ -171,7 +171,7 @@ public sealed class RocketGamemode : PluginGamemode
                         && CheckPointHelper.HandleCheckPoint(CurrentStage, car)
                         && ReferenceEquals(player, ClientPlayer))
                     {
-                        checkedpoint = true;
+                        checkpointPassed = true;
                     }
                 }
 
@@ -180,7 +180,7 @@ public sealed class RocketGamemode : PluginGamemode
                 if (Players.Count > 1)
                     CheckPointHelper.CalculatePositions(CurrentStage, Players);
 
-                if (checkedpoint)
+                if (checkpointPassed)
                 {
                     var local = ClientPlayer?.Car;
                     if (local is not null)
@@ -240,7 +240,6 @@ public sealed class RocketGamemode : PluginGamemode
     private void TidyArcadeInputs(ClientSidePlayer player)
     {
         var car = player.Car!;
-        var physics = car.CarPhysics;
         var control = car.Control;
         var state = _cars[player.Index];
 
@@ -278,7 +277,7 @@ public sealed class RocketGamemode : PluginGamemode
         {
             case 2:
             case -1:
-                Fixed64 rollTorque2 = (Fixed64)(Tuning.AirYawRate * (double)car.Stats.Airs);
+                Fixed64 stuntYawRate = (Fixed64)(Tuning.AirYawRate * (double)car.Stats.Airs);
 
                 if (control.Left)
                 {
@@ -287,14 +286,14 @@ public sealed class RocketGamemode : PluginGamemode
                     // yaws directly. The flag is restored after the tick, so the next frame still
                     // sees the key held.
                     control.Left = false;
-                    physics.TurnYaw(-rollTorque2);
+                    physics.TurnYaw(-stuntYawRate);
                 }
 
                 if (control.Right)
                 {
                     state.StoredRight = true;
                     control.Right = false;
-                    physics.TurnYaw(rollTorque2);
+                    physics.TurnYaw(stuntYawRate);
                 }
 
                 // The roll actions re-set Left/Right after the clear, so only these actions reach
@@ -309,19 +308,19 @@ public sealed class RocketGamemode : PluginGamemode
             default:
                 if (!physics.Grounded)
                 {
-                    Fixed64 rollTorque = (Fixed64)(Tuning.AirYawRate * (double)car.Stats.Airs);
+                    Fixed64 airYawRate = (Fixed64)(Tuning.AirYawRate * (double)car.Stats.Airs);
                     if (control.Left)
                     {
                         state.StoredLeft = true;
                         control.Left = false;
-                        physics.TurnYaw(-rollTorque);
+                        physics.TurnYaw(-airYawRate);
                     }
 
                     if (control.Right)
                     {
                         state.StoredRight = true;
                         control.Right = false;
-                        physics.TurnYaw(rollTorque);
+                        physics.TurnYaw(airYawRate);
                     }
 
                     if (control.GamemodeAction(RollLeftAction))
