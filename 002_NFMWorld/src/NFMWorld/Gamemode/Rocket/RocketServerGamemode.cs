@@ -20,7 +20,7 @@ namespace NFMWorld.Gamemode.Rocket;
 public sealed class RocketServerGamemode : PluginServerGamemode
 {
     private RocketServerState _state;
-    private int _inner;
+    private int _countdownInner;
     private int _countdown;
     private int _serverTick;
     private bool _provisional;
@@ -54,7 +54,7 @@ public sealed class RocketServerGamemode : PluginServerGamemode
     {
         base.Begin();
         _perPlayer.Clear();
-        _inner = GamemodeUtils.ServerCountdownInterval;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
         _countdown = 3;
         _state = RocketServerState.WaitingToStart;
         _winnerSlot = -1;
@@ -70,7 +70,7 @@ public sealed class RocketServerGamemode : PluginServerGamemode
         base.StartRace();
         _state = RocketServerState.Countdown;
         _countdown = 3;
-        _inner = GamemodeUtils.ServerCountdownInterval;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
         _serverTick = 0;
     }
 
@@ -81,7 +81,7 @@ public sealed class RocketServerGamemode : PluginServerGamemode
         switch (_state)
         {
             case RocketServerState.Countdown:
-                if (!StandardRace.TickCountdown(ref _inner, ref _countdown, GamemodeUtils.ServerCountdownInterval)) break;
+                if (!StandardRace.TickCountdown(ref _countdownInner, ref _countdown, GamemodeUtils.ServerCountdownInterval)) break;
                 _state = RocketServerState.InProgress;
                 BroadcastEvent<ServerToClientEvent>(new CountdownGoEvent());
                 break;
@@ -100,15 +100,14 @@ public sealed class RocketServerGamemode : PluginServerGamemode
         ServerToClientEvent ev = _state == RocketServerState.Finished
             ? new RaceFinishedEvent(_winnerSlot) { Revision = _finishRevision }
             : new RaceStateEvent(_state == RocketServerState.InProgress, _state == RocketServerState.Countdown ? _countdown : 0);
-        return (ReadOnlyMemory<byte>)MemoryPackSerializer.Serialize(in ev);
+        return MemoryPackSerializer.Serialize(in ev);
     }
 
     /// <inheritdoc />
     public override void OnClientEvent(Guid clientId, ReadOnlySpan<byte> payload)
     {
         base.OnClientEvent(clientId, payload);
-        ClientToServerEvent cev = MemoryPackSerializer.Deserialize<ClientToServerEvent>(payload);
-        switch (cev)
+        switch (MemoryPackSerializer.Deserialize<ClientToServerEvent>(payload))
         {
             case ConfirmFinishEvent c:
                 if (_state == RocketServerState.Finished && _provisional && c.Revision == _finishRevision
@@ -132,7 +131,7 @@ public sealed class RocketServerGamemode : PluginServerGamemode
                 progress.Checkpoint = index;
                 // Ties on progress go by arrival: every racer already at or past this checkpoint is ahead.
                 progress.Position = _perPlayer.Values.Count(other => other != info && (other.Progress.Lap, other.Progress.Checkpoint).CompareTo((lap, index)) >= 0);
-                if ((int)lap >= CurrentStage.Nlaps) EndRace(clientId);
+                if (lap >= CurrentStage.Nlaps) EndRace(clientId);
                 break;
         }
     }
@@ -187,10 +186,8 @@ public sealed class RocketServerGamemode : PluginServerGamemode
 
     private void CompleteRace()
     {
-        TimeSpan elapsed = TimeSpan.Zero;
-        var players = Players;
         var progress = _perPlayer.Values.Select(v => v.Progress).ToArray();
         Guid? winner = _winnerSlot < 0 ? null : Players[_winnerSlot].Id;
-        FinishRace(elapsed, StandardRace.BuildStandings(players, progress, winner), _provisional);
+        FinishRace(TimeSpan.Zero, StandardRace.BuildStandings(Players, progress, winner), _provisional);
     }
 }
