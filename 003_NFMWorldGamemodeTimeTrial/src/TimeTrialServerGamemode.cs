@@ -18,7 +18,7 @@ public class TimeTrialServerGamemode : PluginServerGamemode
     private TimeTrialState _state;
 
     private int _countdown;
-    private int _inner;
+    private int _countdownInner;
 
     /// <summary>
     /// Null means the racer has not finished yet. Only players present at Begin are keys, so events
@@ -51,7 +51,7 @@ public class TimeTrialServerGamemode : PluginServerGamemode
         base.StartRace();
         _state = TimeTrialState.Countdown;
         _countdown = 3;
-        _inner = GamemodeUtils.ServerCountdownInterval;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
         // Same flag the client runs read: simulation runs skip the countdown
         if (Config is { } cfg && cfg.TryGetValue("simulation", out var value) && value is bool { } b && b)
             StartDriving();
@@ -65,7 +65,7 @@ public class TimeTrialServerGamemode : PluginServerGamemode
         // The countdown value is only meaningful during the countdown. Both InProgress and
         // Finished report as in progress.
         var state = new RaceStateEvent(_state != TimeTrialState.Countdown, _state == TimeTrialState.Countdown ? _countdown : 0);
-        return (ReadOnlyMemory<byte>)MemoryPack.MemoryPackSerializer.Serialize(in state);
+        return MemoryPack.MemoryPackSerializer.Serialize(in state);
     }
 
     public override void GameTick()
@@ -74,9 +74,9 @@ public class TimeTrialServerGamemode : PluginServerGamemode
         if (_state != TimeTrialState.Countdown)
             return;
 
-        if (--_inner > 0)
+        if (--_countdownInner > 0)
             return;
-        _inner = GamemodeUtils.ServerCountdownInterval;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
 
         // With a countdown of 3, driving starts after three intervals. After that the state is
         // InProgress and this method returns early.
