@@ -27,7 +27,7 @@ public class TimeTrialGamemode : PluginGamemode
     private TimeTrialState _state;
 
     private int _countdown;
-    private int _inner;
+    private int _countdownInner;
 
     private int _tick;
     private int? _ghostFinishTick;
@@ -91,7 +91,7 @@ public class TimeTrialGamemode : PluginGamemode
         {
             _state = TimeTrialState.Countdown;
             _countdown = 3;
-            _inner = GamemodeUtils.CountdownInterval;
+            _countdownInner = GamemodeUtils.CountdownInterval;
         }
 
         // Strip fake boost players, reset all cars
@@ -163,13 +163,13 @@ public class TimeTrialGamemode : PluginGamemode
 
     private void TickCountdown()
     {
-        _inner--;
+        _countdownInner--;
         // The HUD shows the number before this step's decrement.
         HudState.CountdownTimer = _countdown;
-        if (_inner > 0)
+        if (_countdownInner > 0)
             return;
 
-        _inner = GamemodeUtils.CountdownInterval;
+        _countdownInner = GamemodeUtils.CountdownInterval;
         // In multiplayer the count stops at 1, so the client never starts driving on its own and
         // waits for the server's RaceStateEvent. In single player, 3 reaches 0 after three
         // intervals and driving starts.
@@ -207,7 +207,7 @@ public class TimeTrialGamemode : PluginGamemode
         }
 
         _countdown = state.Countdown;
-        _inner = GamemodeUtils.CountdownInterval;
+        _countdownInner = GamemodeUtils.CountdownInterval;
         HudState.CountdownTimer = state.Countdown;
 
         // A client that has already finished stays Finished even if a later state still says the
@@ -283,7 +283,7 @@ public class TimeTrialGamemode : PluginGamemode
             UpdateHudAndSounds(car);
             // CurrentLap counts completed laps, so it is clamped. With Nlaps 3 and CurrentLap 3
             // after finishing, the HUD shows 3, not 4.
-            HudState.Lap = Math.Min(car.CurrentLap + 1, (int)CurrentStage.Nlaps);
+            HudState.Lap = Math.Min(car.CurrentLap + 1, CurrentStage.Nlaps);
             HudState.LapTime = (int)_timer.Elapsed.TotalMilliseconds;
 
             // The recording and the ghost playback share _tick, which advances only while in
@@ -336,7 +336,7 @@ public class TimeTrialGamemode : PluginGamemode
         HudState.ClientWon = false;
         HudState.ClientLost = false;
         HudState.Lap = 1;
-        HudState.TotalLaps = (int)CurrentStage.Nlaps;
+        HudState.TotalLaps = CurrentStage.Nlaps;
         HudState.LapTime = 0;
         HudState.Speed = 0f;
         HudState.CountdownTimer = _simulation ? 0 : _countdown;
@@ -478,11 +478,11 @@ public class TimeTrialGamemode : PluginGamemode
     {
         var timeMs = (long)_timer.Elapsed.TotalMilliseconds;
         // In multiplayer the waiting hint is dropped once the server has ended the race.
-        var state = _multiplayer
+        var hint = _multiplayer
             ? HudState.Finished ? "" : "\nWaiting for other players..."
             : "\nPress R to restart";
         // Example: 83456 ms shows as "01:23.456".
-        HudState.StateText = $"Finished! Time: {timeMs / 60000:D2}:{(timeMs % 60000) / 1000:D2}.{timeMs % 1000:D3}" + state;
+        HudState.StateText = $"Finished! Time: {timeMs / 60000:D2}:{(timeMs % 60000) / 1000:D2}.{timeMs % 1000:D3}" + hint;
         HudState.StateTextEndsAt = null;
     }
 
