@@ -213,12 +213,12 @@ public class PvpServerGamemode : PluginServerGamemode
         // A loop, so marks already passed when checking starts are consumed in one tick.
         while (_nextWallWarning < WallWarnings.Length && remaining <= WallWarnings[_nextWallWarning])
         {
-            var stage = WallWarnings[_nextWallWarning++];
+            var mark = WallWarnings[_nextWallWarning++];
 
             // a race shorter than a warning still reports its actual end — the 0 mark
-            if (stage <= _wallCountdownSeconds)
+            if (mark <= _wallCountdownSeconds)
             {
-                BroadcastEvent(new WallWarningEvent(stage));
+                BroadcastEvent(new WallWarningEvent(mark));
             }
         }
     }
