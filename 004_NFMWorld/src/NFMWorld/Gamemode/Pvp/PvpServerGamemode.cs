@@ -618,10 +618,10 @@ public class PvpServerGamemode : PluginServerGamemode
             return false;
         // Counts the checkpoints already crossed; a claim must be exactly one more. Example: with
         // 8 checkpoints, lap 1 checkpoint 7 is 15, so only lap 2 checkpoint 0 (16) is accepted.
-        var nextCrossed = ps.Checkpoint + ps.Lap * total;
+        var crossed = ps.Checkpoint + ps.Lap * total;
 
         // exactly one further checkpoint: duplicates of an already-counted one are ignored
-        if (claimedCheckpoint + claimedLap * total != nextCrossed + 1)
+        if (claimedCheckpoint + claimedLap * total != crossed + 1)
             return false;
 
         // sanity bounds only: the crossing that closes the final lap legitimately reaches the lap count
