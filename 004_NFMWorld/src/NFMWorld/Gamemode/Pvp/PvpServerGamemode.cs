@@ -419,9 +419,9 @@ public class PvpServerGamemode : PluginServerGamemode
         }
     }
 
-    private void Forfeit(Guid clientId, bool checkConstraint = true)
+    private void Forfeit(Guid playerId, bool checkConstraint = true)
     {
-        if (!_perPlayer.TryGetValue(clientId, out var info) || info.Forfeited)
+        if (!_perPlayer.TryGetValue(playerId, out var info) || info.Forfeited)
             return;
         info.Forfeited = true;
         // A forfeited car gets an exit tick so standings order it among wasted cars.
