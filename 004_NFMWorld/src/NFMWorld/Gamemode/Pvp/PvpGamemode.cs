@@ -350,14 +350,14 @@ public class PvpGamemode : PluginGamemode
                 HudState.CountdownTimer = 0;
                 _state = GamemodeState.InProgress;
                 break;
-            case WallWarningEvent event_:
+            case WallWarningEvent e:
                 AnnounceRaceNotice(
-                    event_.Seconds == 0 ? "The walls are closing in!" : $"{event_.Seconds} seconds before the walls close!",
-                    event_.Seconds == 0 ? HudMessageKind.Error : HudMessageKind.Warning, 4f);
+                    e.Seconds == 0 ? "The walls are closing in!" : $"{e.Seconds} seconds before the walls close!",
+                    e.Seconds == 0 ? HudMessageKind.Error : HudMessageKind.Warning, 4f);
                 PlayWallTimerNotification();
                 break;
-            case FinishCheckpointSoundEvent event_:
-                PlayFinishCheckpointSound(event_.Index);
+            case FinishCheckpointSoundEvent e:
+                PlayFinishCheckpointSound(e.Index);
                 break;
             case RaceStateEvent e:
                 _state = e.InProgress ? GamemodeState.InProgress : GamemodeState.Countdown;
