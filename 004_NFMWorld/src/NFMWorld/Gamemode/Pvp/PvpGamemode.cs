@@ -264,14 +264,14 @@ public class PvpGamemode : PluginGamemode
                 // 0.
                 _clientTick++;
 
-                var client = ClientPlayer?.Car;
-                if (client is not null)
+                var clientCar = ClientPlayer?.Car;
+                if (clientCar is not null)
                 {
-                    UpdateHudAndSounds(client);
+                    UpdateHudAndSounds(clientCar);
                     // CurrentLap counts from 0; the clamp keeps the HUD on the last lap once a car
                     // has finished.
-                    HudState.Lap = Math.Min(client.CurrentLap + 1, CurrentStage.Nlaps);
-                    HudState.Position = client.Placement + 1;
+                    HudState.Lap = Math.Min(clientCar.CurrentLap + 1, CurrentStage.Nlaps);
+                    HudState.Position = clientCar.Placement + 1;
                 }
 
                 HudState.TotalLaps = CurrentStage.Nlaps;
