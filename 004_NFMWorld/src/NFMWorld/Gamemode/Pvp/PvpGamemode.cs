@@ -16,7 +16,7 @@ public class PvpGamemode : PluginGamemode
 {
     private GamemodeState _state;
     private int _countdown;
-    private int _inner;
+    private int _countdownInner;
     private int _clientTick;
     private bool _receivedFinish;
     private int _finishRevision;
@@ -101,7 +101,7 @@ public class PvpGamemode : PluginGamemode
 
         _state = GamemodeState.Countdown;
         _countdown = 3;
-        _inner = GamemodeUtils.CountdownInterval;
+        _countdownInner = GamemodeUtils.CountdownInterval;
         _clientTick = 0;
         _receivedFinish = false;
         _finishRevision = 0;
@@ -217,11 +217,11 @@ public class PvpGamemode : PluginGamemode
             {
                 // The shown number drops every CountdownInterval ticks; leaving Countdown waits
                 // for CountdownGoEvent or RaceStateEvent.
-                _inner--;
+                _countdownInner--;
                 HudState.CountdownTimer = _countdown;
-                if (_inner <= 0)
+                if (_countdownInner <= 0)
                 {
-                    _inner = GamemodeUtils.CountdownInterval;
+                    _countdownInner = GamemodeUtils.CountdownInterval;
                     _countdown--;
                 }
                 break;

@@ -17,7 +17,7 @@ public class PvpServerGamemode : PluginServerGamemode
     private readonly Dictionary<Guid, PerPlayerGamemodeInfo> _perPlayer = [];
 
     private ServerGamemodeState _state = ServerGamemodeState.WaitingToStart;
-    private int                 _inner;
+    private int                 _countdownInner;
     private int                 _countdown;
 
     private RaceConstraint _constraint = RaceConstraint.Both;
@@ -68,9 +68,9 @@ public class PvpServerGamemode : PluginServerGamemode
         base.Begin();
         _perPlayer.Clear();
 
-        _inner     = GamemodeUtils.ServerCountdownInterval;
-        _countdown = 3;
-        _state     = ServerGamemodeState.WaitingToStart;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
+        _countdown      = 3;
+        _state          = ServerGamemodeState.WaitingToStart;
 
         _constraint = RaceConstraint.From(Config);
 
@@ -135,9 +135,9 @@ public class PvpServerGamemode : PluginServerGamemode
     {
         base.StartRace();
 
-        _state     = ServerGamemodeState.Countdown;
-        _countdown = 3;
-        _inner     = GamemodeUtils.ServerCountdownInterval;
+        _state          = ServerGamemodeState.Countdown;
+        _countdown      = 3;
+        _countdownInner = GamemodeUtils.ServerCountdownInterval;
         // Exit ticks and fix lockouts count from the start of this race.
         _serverTick  = 0;
         _wallTicks   = 0;
@@ -151,11 +151,11 @@ public class PvpServerGamemode : PluginServerGamemode
         {
             case ServerGamemodeState.Countdown:
             {
-                _inner--;
+                _countdownInner--;
 
-                if (_inner <= 0)
+                if (_countdownInner <= 0)
                 {
-                    _inner = GamemodeUtils.ServerCountdownInterval;
+                    _countdownInner = GamemodeUtils.ServerCountdownInterval;
                     _countdown--;
 
                     if (_countdown <= 0)
