@@ -149,9 +149,9 @@ public sealed class RocketServerGamemode : PluginServerGamemode
         }
     }
 
-    private void Forfeit(Guid clientId)
+    private void Forfeit(Guid playerId)
     {
-        if (!_perPlayer.TryGetValue(clientId, out var info) || info.Progress.Forfeited) return;
+        if (!_perPlayer.TryGetValue(playerId, out var info) || info.Progress.Forfeited) return;
         info.Progress.Forfeited = true;
         info.Progress.WastedAt = _serverTick;
         info.Progress.Position = Players.Count;
