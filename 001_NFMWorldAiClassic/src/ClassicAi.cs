@@ -108,7 +108,7 @@ namespace NFMWorld.Ai.Classic
                 return;
             }
 
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             if (_originalTick)
             {
                 RankCars();
@@ -123,7 +123,7 @@ namespace NFMWorld.Ai.Classic
                 _driver.Missed = false;
             }
 
-            if (mad.Mtouch)
+            if (physics.Mtouch)
             {
                 _settled = true;
             }
@@ -131,7 +131,7 @@ namespace NFMWorld.Ai.Classic
             // The conditional binds looser than ||. Without GroundByWheels the car counts as
             // grounded while Mtouch holds, and also until Mtouch has first been seen, so a car
             // that starts in the air is treated as driving until then.
-            bool grounded = _driver.GroundByWheels ? mad.Wtouch : mad.Mtouch || !_settled;
+            bool grounded = _driver.GroundByWheels ? physics.Wtouch : physics.Mtouch || !_settled;
 
             // Runs in the air as well, so PathIndex and Point are current when the car lands.
             TrackPathPoint(car, path);
@@ -140,7 +140,7 @@ namespace NFMWorld.Ai.Classic
             {
                 // Passing false resets the stuck samples, so time in the air never counts toward
                 // being stuck.
-                TrackStuck(car, mad, false);
+                TrackStuck(car, physics, false);
                 FlyStunts(car);
                 return;
             }
@@ -155,7 +155,7 @@ namespace NFMWorld.Ai.Classic
 
             // Rethinks and stuck checks only happen while Mtouch holds; a car grounded only by its
             // wheels keeps driving on its last plan.
-            if (mad.Mtouch)
+            if (physics.Mtouch)
             {
                 // A recovery in progress overrides everything else and returns before the gas is
                 // pressed.
@@ -174,7 +174,7 @@ namespace NFMWorld.Ai.Classic
                 }
                 // Checked again after the rethink, so a stuck verdict reached on this call takes
                 // over at once.
-                TrackStuck(car, mad, true);
+                TrackStuck(car, physics, true);
                 if (_driver.UnstickTicks > 0)
                 {
                     DriveUnstuck(car);
@@ -484,11 +484,11 @@ namespace NFMWorld.Ai.Classic
         /// A driver stuck in one place will never win. Watch where the car goes:
         /// if it sits still for too long while still driving, it needs help.
         /// </summary>
-        private void TrackStuck(BackendCar car, CarPhysics mad, bool grounded)
+        private void TrackStuck(BackendCar car, CarPhysics physics, bool grounded)
         {
             // A sample taken in the air or while wasted is dropped, and the reference position
             // restarts from here.
-            if (!grounded || mad.Wasted)
+            if (!grounded || physics.Wasted)
             {
                 _driver.SampleTicks = 0;
                 _driver.StuckTicks = 0;
@@ -583,7 +583,7 @@ namespace NFMWorld.Ai.Classic
         private void SteerToAim(BackendCar car)
         {
             var control = car.Control;
-            var mad = car.CarPhysics;
+            var physics = car.CarPhysics;
             Fixed64 gap = Normalize(Heading(car) - _driver.AimHeading);
             // Touching a wall drops the steering tolerance.
             if (control.Wall != -1 && _driver.SteerFreeze == 0)
@@ -613,7 +613,7 @@ namespace NFMWorld.Ai.Classic
             // ShortcutMinSave acts as an angle here: sharp-turn handling starts more than 50
             // degrees off the aim and above Swits.X speed. Plus brakes only past 80 degrees; the
             // other styles press no extra key.
-            if (absolute > new Fixed64(ShortcutMinSave) && mad.Speed > mad.Stat.Swits.X && _driver.SharpTurn != SharpTurn.None)
+            if (absolute > new Fixed64(ShortcutMinSave) && physics.Speed > physics.Stat.Swits.X && _driver.SharpTurn != SharpTurn.None)
             {
                 switch (_driver.SharpTurn)
                 {
@@ -710,18 +710,18 @@ namespace NFMWorld.Ai.Classic
 
         private void TakeOff(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             // Lift scales the vertical wheel velocity by the height above World.Ground. Example: a
             // Y velocity of -20 at a height of 15 gives 20 × 20 / 40 = 10, above 7, so a stunt is
             // possible.
             Fixed64 height = World.Ground - car.Position.Y;
-            Fixed64 lift = -mad.SummedWheelVelocity.Y * (height + 5) / 40;
+            Fixed64 lift = -physics.SummedWheelVelocity.Y * (height + 5) / 40;
             // The driver only pulls stunts when the jump is tall enough and it
             // is feeling adventurous enough.
             if (lift > new Fixed64(7) && Sim() > _driver.StuntCaution / 3)
             {
-                _driver.TakeoffXy = mad.Pxy;
-                _driver.TakeoffZy = mad.Pzy;
+                _driver.TakeoffXy = physics.Pxy;
+                _driver.TakeoffZy = physics.Pzy;
                 _driver.AirTicks = 0;
                 _driver.Flip = 0;
                 _driver.Roll = 0;
@@ -808,7 +808,7 @@ namespace NFMWorld.Ai.Classic
 
         private void FlyAndWaitForLanding(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             var control = car.Control;
             _driver.AirTicks++;
             control.Handb = true;
@@ -818,7 +818,7 @@ namespace NFMWorld.Ai.Classic
             {
                 // Once the angle has moved more than 180 degrees from takeoff the direction turns
                 // round, once per jump.
-                if (_driver.RollReverses && FixedMath.Abs(mad.Pxy - _driver.TakeoffXy) > new Fixed64(180))
+                if (_driver.RollReverses && FixedMath.Abs(physics.Pxy - _driver.TakeoffXy) > new Fixed64(180))
                 {
                     _driver.Roll = -_driver.Roll;
                     _driver.RollReverses = false;
@@ -836,7 +836,7 @@ namespace NFMWorld.Ai.Classic
 
             if (_driver.Flip != 0 && _driver.AirTicks > _driver.FlipAfter)
             {
-                if (_driver.FlipReverses && FixedMath.Abs(mad.Pzy - _driver.TakeoffZy) > new Fixed64(180))
+                if (_driver.FlipReverses && FixedMath.Abs(physics.Pzy - _driver.TakeoffZy) > new Fixed64(180))
                 {
                     _driver.Flip = -_driver.Flip;
                     _driver.FlipReverses = false;
@@ -856,7 +856,7 @@ namespace NFMWorld.Ai.Classic
             // Landing preparation starts when the vertical wheel velocity per unit of height
             // exceeds LandingMargin. Example: a velocity of 10 at a height of 45 gives 1000 / 50 =
             // 20; a larger margin needs a larger ratio.
-            if (mad.SummedWheelVelocity.Y * new Fixed64(100) / (height + 5) <= _driver.LandingMargin)
+            if (physics.SummedWheelVelocity.Y * new Fixed64(100) / (height + 5) <= _driver.LandingMargin)
             {
                 return;
             }
@@ -876,17 +876,17 @@ namespace NFMWorld.Ai.Classic
 
         private void Land(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
 
             // Step 0 decides once per landing which axes to straighten, from which components are
             // non-zero.
             if (_driver.LandingStep == 0)
             {
-                if (mad.UpComponent != Fixed64.Zero || mad.DownComponent != Fixed64.Zero)
+                if (physics.UpComponent != Fixed64.Zero || physics.DownComponent != Fixed64.Zero)
                 {
                     _driver.StraightenPitch = true;
                 }
-                if (mad.LeftComponent != Fixed64.Zero || mad.RightComponent != Fixed64.Zero)
+                if (physics.LeftComponent != Fixed64.Zero || physics.RightComponent != Fixed64.Zero)
                 {
                     _driver.StraightenRoll = true;
                 }
@@ -896,7 +896,7 @@ namespace NFMWorld.Ai.Classic
             // Step 1 waits for wheel contact. Step 2 waits for the wheels to leave the ground
             // again, and step 3 means that bounce has been handled; the axis swap can only happen
             // at that point.
-            if (mad.Wtouch)
+            if (physics.Wtouch)
             {
                 if (_driver.LandingStep == 1)
                 {
@@ -907,7 +907,7 @@ namespace NFMWorld.Ai.Classic
             {
                 // On a bad landing the driver may swap which axis it
                 // straightens.
-                if (mad.BadLanding && Sim() > _driver.LandingSloppiness)
+                if (physics.BadLanding && Sim() > _driver.LandingSloppiness)
                 {
                     bool swap = _driver.StraightenPitch;
                     _driver.StraightenPitch = _driver.StraightenRoll;
@@ -928,14 +928,14 @@ namespace NFMWorld.Ai.Classic
 
         private void StraightenPitch(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             var control = car.Control;
             // The target is 90. With LandsPerfectly, a settled pitch is only corrected outside
             // 60..120.
-            Fixed64 angle = FixedMath.Abs(Normalize(-mad.Pzy + new Fixed64(90)));
+            Fixed64 angle = FixedMath.Abs(Normalize(-physics.Pzy + new Fixed64(90)));
             // Pitch counts as settled once the Left and Right components are within 5 of each
             // other and a pitch press has been recorded; roll uses 10.
-            if (FixedMath.Abs(mad.LeftComponent - mad.RightComponent) < new Fixed64(5))
+            if (FixedMath.Abs(physics.LeftComponent - physics.RightComponent) < new Fixed64(5))
             {
                 if (_driver.PressedDown || _driver.PressedUp)
                 {
@@ -943,9 +943,9 @@ namespace NFMWorld.Ai.Classic
                 }
             }
 
-            if (mad.DownComponent > mad.UpComponent)
+            if (physics.DownComponent > physics.UpComponent)
             {
-                if (mad.BadLanding)
+                if (physics.BadLanding)
                 {
                     if (_driver.PitchSettled)
                     {
@@ -986,7 +986,7 @@ namespace NFMWorld.Ai.Classic
                     _driver.PressedDown = true;
                 }
             }
-            else if (mad.BadLanding)
+            else if (physics.BadLanding)
             {
                 if (_driver.PitchSettled)
                 {
@@ -1030,18 +1030,18 @@ namespace NFMWorld.Ai.Classic
 
         private void StraightenRoll(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             var control = car.Control;
             // Zyinv adds a half turn, as in Heading. Roll is then corrected toward 90 the same way
             // as pitch.
-            Fixed64 angle = mad.Pxy + new Fixed64(90);
+            Fixed64 angle = physics.Pxy + new Fixed64(90);
             if (car.Control.Zyinv)
             {
                 angle += new Fixed64(180);
             }
             angle = FixedMath.Abs(Normalize(angle));
 
-            if (FixedMath.Abs(mad.LeftComponent - mad.RightComponent) < new Fixed64(10))
+            if (FixedMath.Abs(physics.LeftComponent - physics.RightComponent) < new Fixed64(10))
             {
                 if (_driver.PressedLeft || _driver.PressedRight)
                 {
@@ -1049,9 +1049,9 @@ namespace NFMWorld.Ai.Classic
                 }
             }
 
-            if (mad.LeftComponent > mad.RightComponent)
+            if (physics.LeftComponent > physics.RightComponent)
             {
-                if (mad.BadLanding)
+                if (physics.BadLanding)
                 {
                     if (_driver.RollSettled)
                     {
@@ -1092,7 +1092,7 @@ namespace NFMWorld.Ai.Classic
                     _driver.PressedLeft = true;
                 }
             }
-            else if (mad.BadLanding)
+            else if (physics.BadLanding)
             {
                 if (_driver.RollSettled)
                 {
@@ -1684,19 +1684,19 @@ namespace NFMWorld.Ai.Classic
         /// </summary>
         private void ChooseRamps(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             // Later rules override earlier ones: a power of exactly 98 skips ramps, under 75 turns
             // skipping into no preference, and under 60 always takes them.
             _driver.RampChoice = (int)FixedMath.Floor(Sim() * new Fixed64(4) - new Fixed64(2));
-            if (mad.Power == new Fixed64(98))
+            if (physics.Power == new Fixed64(98))
             {
                 _driver.RampChoice = -1;
             }
-            if (mad.Power < new Fixed64(75) && _driver.RampChoice == -1)
+            if (physics.Power < new Fixed64(75) && _driver.RampChoice == -1)
             {
                 _driver.RampChoice = 0;
             }
-            if (mad.Power < new Fixed64(60))
+            if (physics.Power < new Fixed64(60))
             {
                 _driver.RampChoice = 1;
             }
@@ -1759,12 +1759,12 @@ namespace NFMWorld.Ai.Classic
 
         private void ChooseLandingHabits(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             // The more power, the less often the wheels alone count as ground contact.
-            _driver.GroundByWheels = Sim() > mad.Power / new Fixed64(100);
+            _driver.GroundByWheels = Sim() > physics.Power / new Fixed64(100);
             // The more damage, the likelier a perfect landing; above 60 percent it is certain.
-            _driver.LandsPerfectly = !(Sim() > new Fixed64(mad.DamagePoints) / new Fixed64(mad.Stat.Maxmag));
-            if (new Fixed64(100) * mad.DamagePoints / mad.Stat.Maxmag > new Fixed64(60))
+            _driver.LandsPerfectly = !(Sim() > new Fixed64(physics.DamagePoints) / new Fixed64(physics.Stat.Maxmag));
+            if (new Fixed64(100) * physics.DamagePoints / physics.Stat.Maxmag > new Fixed64(60))
             {
                 _driver.LandsPerfectly = true;
             }
@@ -1775,7 +1775,7 @@ namespace NFMWorld.Ai.Classic
         /// </summary>
         private void ChooseWhetherToFix(BackendCar car)
         {
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             _driver.Fixing = FixStage.NotFixing;
             if (_driver.FixCooldown > 0)
             {
@@ -1783,7 +1783,7 @@ namespace NFMWorld.Ai.Classic
             }
             // Damage as a percentage of Maxmag. Example: 60 of 100 gives 60, above 50, so the
             // stage is Fresh; above 80 it becomes Going.
-            Fixed64 damage = new Fixed64(100) * mad.DamagePoints / mad.Stat.Maxmag;
+            Fixed64 damage = new Fixed64(100) * physics.DamagePoints / physics.Stat.Maxmag;
             if (damage > new Fixed64(ShortcutMinSave))
             {
                 _driver.Fixing = FixStage.Fresh;
@@ -1824,9 +1824,9 @@ namespace NFMWorld.Ai.Classic
             {
                 return;
             }
-            CarPhysics mad = car.CarPhysics;
+            CarPhysics physics = car.CarPhysics;
             // A badly damaged car does not attack.
-            if (new Fixed64(100) * mad.DamagePoints / mad.Stat.Maxmag > new Fixed64(ShortcutMinSave))
+            if (new Fixed64(100) * physics.DamagePoints / physics.Stat.Maxmag > new Fixed64(ShortcutMinSave))
             {
                 return;
             }
