@@ -736,8 +736,8 @@ namespace NFMWorld.Ai.Classic
                 _driver.StuntPhase = StuntPhase.NotHere;
             }
 
-            // Afta is set on every takeoff, stunt or not; ConsiderAttacking requires it.
-            _driver.Afta = true;
+            // HasTakenOff is set on every takeoff, stunt or not; ConsiderAttacking requires it.
+            _driver.HasTakenOff = true;
             // Jumping while closing in on a hoop marks the approach as taken. Adding 30 to
             // RethinkAfter delays the next rethink, which would reset Fixing.
             if (_driver.Fixing == FixStage.CloseIn)
@@ -1840,7 +1840,7 @@ namespace NFMWorld.Ai.Classic
             Fixed64 aimLimit = new Fixed64(85) + new Fixed64(15) * (Math.Abs(other.TotalCheckpoint - car.TotalCheckpoint) + 1);
             if (angle >= aimLimit
                 || DistanceSquared10(car.Position.X, car.Position.Z, other.Position.X, other.Position.Z) >= distanceSquared
-                || !_driver.Afta
+                || !_driver.HasTakenOff
                 || car.CarPhysics.Power <= PowerNeededToAttack)
             {
                 return;

@@ -9,7 +9,7 @@ internal sealed class DriverState
     public Fixed64 AimHeading;
     public int AttackTicks;
     public int AttackedCar;
-    public bool Afta;
+    public bool HasTakenOff;
     public int Fixing;
     public bool IgnoreMissed;
     /// <summary>
