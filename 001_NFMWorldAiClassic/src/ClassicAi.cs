@@ -54,7 +54,7 @@ namespace NFMWorld.Ai.Classic
         private TrackPath _path;
         private BackendStage _pathStage;
         private bool _settled;
-        private bool _originalTick;
+        private bool _thirdCall;
         private readonly DriverState _driver = new DriverState();
         /// <summary>
         /// A fixed seed, so every instance draws the same sequence.
@@ -92,8 +92,8 @@ namespace NFMWorld.Ai.Classic
             }
 
             // The driver re-plans itself on its own schedule.
-            _originalTick = ++_tickCounter >= 3;
-            if (_originalTick)
+            _thirdCall = ++_tickCounter >= 3;
+            if (_thirdCall)
             {
                 _tickCounter = 0;
                 if (_driver.FixCooldown > 0)
@@ -109,7 +109,7 @@ namespace NFMWorld.Ai.Classic
             }
 
             CarPhysics physics = car.CarPhysics;
-            if (_originalTick)
+            if (_thirdCall)
             {
                 RankCars();
             }
@@ -168,7 +168,7 @@ namespace NFMWorld.Ai.Classic
                 {
                     Rethink(car);
                 }
-                else if (_originalTick)
+                else if (_thirdCall)
                 {
                     _driver.TicksSinceRethink++;
                 }
@@ -1559,7 +1559,7 @@ namespace NFMWorld.Ai.Classic
             _driver.AimHeading = new Fixed64(HeadingTo(car, aimX, aimZ));
 
             // The attack timer counts down on every third call only.
-            if (_originalTick)
+            if (_thirdCall)
             {
                 _driver.AttackTicks--;
             }
