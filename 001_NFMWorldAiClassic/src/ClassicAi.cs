@@ -1722,16 +1722,16 @@ namespace NFMWorld.Ai.Classic
 
         private void ChooseLandingCare(BackendCar car)
         {
-            Fixed64 xp = car.CarPhysics.Power;
+            Fixed64 power = car.CarPhysics.Power;
             // Example: a power of 78 and a draw of 0.5 give floor(20 × 0.5 × 0.75) = 7. The margin
             // is capped at 20 before any doubling, so it can reach 40.
-            int worst = (int)FixedMath.Floor((new Fixed64(98) - xp) * new Fixed64(0.5f) * (Sim() * new Fixed64(0.5f) + new Fixed64(0.5f)));
+            int worst = (int)FixedMath.Floor((new Fixed64(98) - power) * new Fixed64(0.5f) * (Sim() * new Fixed64(0.5f) + new Fixed64(0.5f)));
             _driver.LandingMargin = new Fixed64(Math.Min(20, worst));
             _driver.LandingSloppiness = Sim() / new Fixed64(2) - new Fixed64(0.25f);
             // Above 50 power, a car behind the rival on checkpoints doubles its margin, and
             // otherwise lands with no sloppiness. At 50 or less, sloppiness drops by 0.5, so the
             // Sim() > LandingSloppiness tests pass more often.
-            if (xp > new Fixed64(ShortcutMinSave))
+            if (power > new Fixed64(ShortcutMinSave))
             {
                 if (car.TotalCheckpoint < RivalCar(car).TotalCheckpoint)
                 {
