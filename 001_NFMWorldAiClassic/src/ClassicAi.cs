@@ -1830,9 +1830,9 @@ namespace NFMWorld.Ai.Classic
             {
                 return;
             }
-            Fixed64 car_head = Heading(car);
+            Fixed64 heading = Heading(car);
             Fixed64 aim = Normalize(new Fixed64(HeadingTo(car, other.Position.X, other.Position.Z)));
-            Fixed64 angle = FixedMath.Abs(Normalize(car_head - aim));
+            Fixed64 angle = FixedMath.Abs(Normalize(heading - aim));
             // Both limits widen with the checkpoint gap. A gap of 0 allows a DistanceSquared10 of
             // 2000 (about 447 true units) and 100 degrees; a gap of 2 allows 6000 and 130 degrees.
             // From a gap of 6 the angle limit passes 180 and no longer rejects anything.
