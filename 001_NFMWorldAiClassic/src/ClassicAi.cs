@@ -1213,7 +1213,7 @@ namespace NFMWorld.Ai.Classic
             }
 
             int nearest = _driver.PathIndex;
-            int checkpoint = path.CheckpointCount > 0
+            int toCheckpoint = path.CheckpointCount > 0
                 ? path.ForwardDistance(nearest, path.CheckpointPath(car.CurrentCheckpoint % path.CheckpointCount))
                 : int.MaxValue;
             // The longer cut is tried first. A skip that reaches the checkpoint's forward distance
@@ -1221,7 +1221,7 @@ namespace NFMWorld.Ai.Classic
             // skip is allowed.
             for (int skip = 3; skip >= 2; skip--)
             {
-                if (skip >= checkpoint)
+                if (skip >= toCheckpoint)
                 {
                     continue;
                 }
