@@ -1171,7 +1171,7 @@ namespace NFMWorld.Ai.Classic
             {
                 _driver.TargetsFix = true;
                 // Inside a fix block, ramps are always taken.
-                _driver.RampChoice = 1;
+                _driver.RampChoice = Ramps.Take;
                 return DistanceSquared10(car.Position.X, car.Position.Z, path.X(_driver.PathIndex), path.Z(_driver.PathIndex)) > new Fixed64(FixLaneCaptureSquared)
                     ? _driver.PathIndex : path.Step(_driver.PathIndex, _driver.FixDirection);
             }
@@ -1322,7 +1322,7 @@ namespace NFMWorld.Ai.Classic
             bool normal = _driver.Fixing == FixStage.NotFixing;
             // A RampChoice of 1 pulls the aim onto a Typ -2 point one step ahead, and -1 steps
             // over one; other values leave the point alone.
-            if (_driver.RampChoice == 1 && path.Typ(point) <= 0)
+            if (_driver.RampChoice == Ramps.Take && path.Typ(point) <= 0)
             {
                 // On the fix loop, Advance is used instead of AdvanceNormal.
                 int beyond = normal ? path.AdvanceNormal(point, 1) : path.Advance(point, 1);
@@ -1333,7 +1333,7 @@ namespace NFMWorld.Ai.Classic
                     point = beyond;
                 }
             }
-            if (_driver.RampChoice == -1 && path.Typ(point) == -2)
+            if (_driver.RampChoice == Ramps.Avoid && path.Typ(point) == -2)
             {
                 point = normal ? path.AdvanceNormal(point, 1) : path.Advance(point, 1);
             }
@@ -1433,7 +1433,7 @@ namespace NFMWorld.Ai.Classic
                     _driver.FixDirection = nearestDirection;
                     if (nearestRamp)
                     {
-                        _driver.RampChoice = 1;
+                        _driver.RampChoice = Ramps.Take;
                     }
                     if (nearestRoad)
                     {
@@ -1484,7 +1484,7 @@ namespace NFMWorld.Ai.Classic
                     }
                     if (path.FixRamp[i])
                     {
-                        _driver.RampChoice = 1;
+                        _driver.RampChoice = Ramps.Take;
                     }
                     break;
                 }
@@ -1514,7 +1514,7 @@ namespace NFMWorld.Ai.Classic
                 _driver.SharpTurn = SharpTurn.HandBrake;
                 _driver.SteerTolerance = new Fixed64(2);
                 _driver.Fixing = FixStage.CloseIn;
-                _driver.RampChoice = path.FixRamp[i] ? 1 : 0;
+                _driver.RampChoice = path.FixRamp[i] ? Ramps.Take : Ramps.Either;
             }
 
             return point;
@@ -1690,15 +1690,15 @@ namespace NFMWorld.Ai.Classic
             _driver.RampChoice = (int)FixedMath.Floor(Sim() * new Fixed64(4) - new Fixed64(2));
             if (physics.Power == new Fixed64(98))
             {
-                _driver.RampChoice = -1;
+                _driver.RampChoice = Ramps.Avoid;
             }
-            if (physics.Power < new Fixed64(75) && _driver.RampChoice == -1)
+            if (physics.Power < new Fixed64(75) && _driver.RampChoice == Ramps.Avoid)
             {
-                _driver.RampChoice = 0;
+                _driver.RampChoice = Ramps.Either;
             }
             if (physics.Power < new Fixed64(60))
             {
-                _driver.RampChoice = 1;
+                _driver.RampChoice = Ramps.Take;
             }
         }
 
