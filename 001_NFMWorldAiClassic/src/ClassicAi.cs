@@ -1226,7 +1226,7 @@ namespace NFMWorld.Ai.Classic
                     continue;
                 }
                 int candidate = path.AdvanceNormal(nearest, skip);
-                if (path.Typ(candidate) > 0 || path.Typ(candidate) == -3 || path.InFixBlock(candidate))
+                if (path.Typ(candidate) > 0 || path.Typ(candidate) == TrackPath.FixRoadStart || path.InFixBlock(candidate))
                 {
                     continue;
                 }
@@ -1285,7 +1285,7 @@ namespace NFMWorld.Ai.Classic
             for (int step = 1; step < skip; step++)
             {
                 int point = path.AdvanceNormal(nearest, step);
-                if (path.Typ(point) > 0 || path.Typ(point) == -3 || path.InFixBlock(point))
+                if (path.Typ(point) > 0 || path.Typ(point) == TrackPath.FixRoadStart || path.InFixBlock(point))
                 {
                     return false;
                 }
@@ -1328,12 +1328,12 @@ namespace NFMWorld.Ai.Classic
                 int beyond = normal ? path.AdvanceNormal(point, 1) : path.Advance(point, 1);
                 bool nearCheckpoint = path.CheckpointCount > 0
                     && path.ForwardDistance(beyond, path.CheckpointPath(car.CurrentCheckpoint % path.CheckpointCount)) <= 2;
-                if (path.Typ(beyond) == -2 && !nearCheckpoint)
+                if (path.Typ(beyond) == TrackPath.Ramp && !nearCheckpoint)
                 {
                     point = beyond;
                 }
             }
-            if (_driver.RampChoice == Ramps.Avoid && path.Typ(point) == -2)
+            if (_driver.RampChoice == Ramps.Avoid && path.Typ(point) == TrackPath.Ramp)
             {
                 point = normal ? path.AdvanceNormal(point, 1) : path.Advance(point, 1);
             }
