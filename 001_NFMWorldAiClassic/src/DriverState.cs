@@ -25,14 +25,14 @@ internal sealed class DriverState
     public int RethinkAfter;
     public int TicksSinceRethink;
     public int RampChoice;
-    public Fixed64 SteerTolerance = (Fixed64)4;
+    public Fixed64 SteerTolerance = 4;
     public int TurnStyleTicks;
     public bool GasInTurns;
     public int SharpTurn;
     public bool GroundByWheels;
     public bool LandsPerfectly;
     public Fixed64 LeadAhead;
-    public Fixed64 LandingMargin = (Fixed64)30;
+    public Fixed64 LandingMargin = 30;
     public Fixed64 LandingSloppiness = (Fixed64)0.5;
     public Fixed64 StuntCaution = (Fixed64)0.5;
     public int StuntPhase;

@@ -149,7 +149,7 @@ internal sealed class TrackPath
         // At least one point always stays. Trimming stops at the last checkpoint, at a fix road
         // point, or within 8000 units of point 0.
         while (closerEnd > 1 && closerEnd - 1 > closer && _fixBlockEnd[closerEnd - 1] < 0
-            && DistanceSquared10(_x[closerEnd - 1], _z[closerEnd - 1], _x[0], _z[0]) > (Fixed64)(800 * 800))
+            && DistanceSquared10(_x[closerEnd - 1], _z[closerEnd - 1], _x[0], _z[0]) > 800 * 800)
             closerEnd--;
         // The arrays are copied only when something was trimmed.
         if (closerEnd < _x.Length)
@@ -185,7 +185,7 @@ internal sealed class TrackPath
             int nearest = NearestPoint(hoop.Position.X, hoop.Position.Z);
             // A fix far off the path over the ground counts as aerial, with no
             // ramp or road of its own.
-            if (DistanceSquared10(hoop.Position.X, hoop.Position.Z, _x[nearest], _z[nearest]) > (Fixed64)(800 * 800))
+            if (DistanceSquared10(hoop.Position.X, hoop.Position.Z, _x[nearest], _z[nearest]) > 800 * 800)
             {
                 FixApproach[f] = nearest;
                 FixAerial[f] = true;
@@ -195,7 +195,7 @@ internal sealed class TrackPath
             }
             // A hoop near the path can still count as aerial by height alone, and its ramp and
             // road are still worked out.
-            FixAerial[f] = FixedMathSharp.FixedMath.Abs(hoop.Position.Y - _y[nearest]) > (Fixed64)1500;
+            FixAerial[f] = FixedMathSharp.FixedMath.Abs(hoop.Position.Y - _y[nearest]) > 1500;
             // Look back up to twelve points for a Fix Road Start and the nearest ramp.
             int roadStart = -1;
             int turnRamp = -1;
@@ -334,7 +334,7 @@ internal sealed class TrackPath
     {
         // Dividing before squaring keeps the square small. 8000 units becomes 800, squared 640000,
         // which is the 800 * 800 threshold used above.
-        Fixed64 dx = (x1 - x2) / (Fixed64)10, dz = (z1 - z2) / (Fixed64)10;
+        Fixed64 dx = (x1 - x2) / 10, dz = (z1 - z2) / 10;
         return dx * dx + dz * dz;
     }
 
