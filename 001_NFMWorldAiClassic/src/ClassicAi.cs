@@ -1185,7 +1185,8 @@ namespace NFMWorld.Ai.Classic
             // Ramps are chosen first, then the clamp, then the shortcut. The shortcut measures its
             // candidates from PathIndex, not from this point.
             point = TakeOrAvoidRamps(car, point);
-            point = ClampToCheckpoint(car, point); return TryShortcut(car, point);
+            point = ClampToCheckpoint(car, point);
+            return TryShortcut(car, point);
         }
 
         /// <summary>
